@@ -6,6 +6,7 @@ using CalveLin.TherapyDataContainers;
 using CalveLin.TherapyDataContainers.DataParsing.Common;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using Encore.Utilities;
 

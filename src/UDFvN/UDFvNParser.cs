@@ -5,7 +5,6 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFvN
     using Encore.Exception;
     using Encore.Logger;
     using Encore.Utilities;
-    using Microsoft.Practices.EnterpriseLibrary.Validation;
     using CalveLin.TherapyDataContainers;
     using CalveLin.TherapyDataContainers.Base;
     using CalveLin.TherapyDataContainers.DataParsing.UDF;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-using CalveLin.TherapyDataContainers.Common.Interfaces.Types;
 using CalveLin.TherapyDataContainers.DataParsing.Common;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;

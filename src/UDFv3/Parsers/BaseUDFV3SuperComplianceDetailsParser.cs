@@ -10,7 +10,6 @@ using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
 using CalveLin.TherapyParsing.Common;
-using CalveLin.TherapyParsing.UDF.Translators;
 
 namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers
 {

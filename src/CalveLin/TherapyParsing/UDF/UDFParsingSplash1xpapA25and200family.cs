@@ -7,6 +7,7 @@ using CalveLin.TherapyDataContainers.PTD.Events;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
 using CalveLin.TherapyDataContainers.DataParsing.Common;
+using CalveLin.TherapyParsing.UDF.Decoders;
 
 namespace CalveLin.TherapyParsing.UDF
 {

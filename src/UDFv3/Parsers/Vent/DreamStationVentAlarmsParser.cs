@@ -333,7 +333,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 settingID,
                 expectedSettingSize,
                 settingSize.ToString(CultureInfo.InvariantCulture)),
-                typeof(Prescription.BaseUDFV3PrescriptionParser));
+                typeof(BaseUDFV3PrescriptionParser));
         }
 
         private static void HandleUnparsedDataInByte(byte data, int settingID, Dictionary<string, string> settings, string rxDesc, int bytenum)
@@ -347,7 +347,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 "{0} SettingID {1} has more data than we can parse.",
                 rxDesc,
                 settingID.ToString(CultureInfo.InvariantCulture)),
-                typeof(Prescription.BaseUDFV3PrescriptionParser));
+                typeof(BaseUDFV3PrescriptionParser));
         }
 
         #endregion

@@ -39,7 +39,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
             switch (configurationParameter)
             {
                 case VentFC6ConfigurationParameters.Prescriptions:
-                    var parsedPrescription = (new Prescription.DreamStationVentPrescriptionParser()).ParsePrescriptionPacket(null, setConfigRequestPayload, null, out hasUnparsedUDF);
+                    var parsedPrescription = (new DreamStationVentPrescriptionParser()).ParsePrescriptionPacket(null, setConfigRequestPayload, null, out hasUnparsedUDF);
                     if (parsedPrescription != null)
                     {
                         packet.RawEvents.Add(parsedPrescription);

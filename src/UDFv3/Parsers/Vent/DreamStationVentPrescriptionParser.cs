@@ -976,6 +976,46 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
             }
         }
         /// <summary>
+        /// This reads the therapy mode variant byte and records it as a variant flag. Undefined
+        /// codes are recorded as "unknown value" and then throw.
+        /// </summary>
+        internal override void ParseTherapyModeVariant(DataEnumerator eventEnumerator, int settingID,
+            Dictionary<string, string> settings,
+            out TherapyModeVariantFlags variant, out bool hasUnparsedData)
+        {
+            //Initializing
+            const int expectedPayloadLength = 1;
+
+            hasUnparsedData = false;
+            variant = 0;
+
+            int payloadLength = eventEnumerator.TryGetNext();
+
+            byte variantRaw = eventEnumerator.TryGetNext();
+
+            switch (variantRaw)
+            {
+                case 0x00:
+                    AddSetting(settings, "Therapy Mode Variant", "none");
+                    break;
+
+                case 0x01:
+                    AddSetting(settings, "Therapy Mode Variant", "Opti-Start");
+                    variant = TherapyModeVariantFlags.OptiStart;
+                    break;
+
+                default:
+                    AddSetting(settings, "Therapy Mode Variant", string.Format("unknown value {0}", variantRaw));
+                    throw new UdfException("Bad Therapy Mode Variant Rx value", UDFParserErrorType.InvalidTherapyModeVariant, variantRaw);
+            }
+
+            if (payloadLength != expectedPayloadLength)
+            {
+                HandleUnparsedExtraBytesInSetting(eventEnumerator, settingID, settings, "Therapy Mode Variant", payloadLength, expectedPayloadLength);
+                hasUnparsedData = true;
+            }
+        }
+        /// <summary>
         /// This reads the comfort type byte. Undefined codes are recorded as "invalid" and then
         /// throw.
         /// </summary>

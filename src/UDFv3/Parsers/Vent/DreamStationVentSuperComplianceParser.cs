@@ -8,7 +8,6 @@ using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
-using CalveLin.TherapyDataContainers.PTD.PrescriptionKeys;
 using Encore.Utilities;
 using Encore.Logger;
 using CalveLin.TherapyDataContainers.PTD.DeviseSpecificTherapySession;

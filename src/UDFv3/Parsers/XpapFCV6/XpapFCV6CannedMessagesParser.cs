@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CalveLin.TherapyDataContainers.DataParsing.Common;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
-using CalveLin.TherapyDataContainers.DeviceMessaging;
 using Encore.Utilities;
 
 namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.XpapFCV6

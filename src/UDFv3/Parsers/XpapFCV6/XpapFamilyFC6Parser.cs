@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using CalveLin.TherapyDataContainers;
-using CalveLin.TherapyDataContainers.Common;
 using CalveLin.TherapyDataContainers.DataParsing.Common;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
@@ -11,9 +10,7 @@ using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PerformanceCheck;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyParsing.PerformanceCheck;
-using CalveLin.TherapyParsing.UDF.Algorithms;
 using CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Shared;
-using CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.SingleFamily;
 using CalveLin.TherapyParsing.UDF.Decoders.UDFvN;
 
 namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.XpapFCV6

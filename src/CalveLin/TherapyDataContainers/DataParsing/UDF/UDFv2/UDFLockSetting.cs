@@ -1,0 +1,10 @@
+namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2
+{
+    /// <summary>
+    /// Lock flag of a setting.
+    /// </summary>
+    public enum UDFLockSetting
+    {
+        On = 1
+    }
+}

@@ -1,0 +1,12 @@
+namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2
+{
+    /// <summary>
+    /// The status byte of a version 2 set config response.
+    /// </summary>
+    public enum UDFv2ConfigStatusType
+    {
+        Success,
+        Fail,
+        Unknown,
+    }
+}

@@ -1,0 +1,12 @@
+namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3
+{
+    /// <summary>
+    /// The status byte of a version 3 set config response.
+    /// </summary>
+    public enum UDFv3ConfigStatusType
+    {
+        Success,
+        Fail,
+        UNKNOWN,
+    }
+}
