@@ -220,7 +220,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.AutoSV {
                     dreamStationAutoSVSummaryBuilder.SetStatistic(MMAPTypes.Therapy_BackupBreathRate, setting.Value);
                 }
                 else {
-                    throw new UdfException("Unknown breath rate setting type", UDFParserErrorType.InvalidTimedBreathRateRx, setting.Value);
+                    throw new UdfException("Unknown breath rate setting type", UDFParserErrorType.InvalidTimedBreathRateRx);
                 }
             }
         }

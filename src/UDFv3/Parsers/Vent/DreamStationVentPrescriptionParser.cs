@@ -826,7 +826,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 }
                 else
                 {
-                    throw new UdfException("Unknown breath rate setting type", UDFParserErrorType.BadBreathRateRxValue, breathRateSetting.Value);
+                    throw new UdfException("Unknown breath rate setting type", UDFParserErrorType.BadBreathRateRxValue);
                 }
             }
         }

@@ -8,14 +8,11 @@ namespace CalveLin.TherapyDataContainers.PTD.Statistics
     [Serializable]
     public class CounterStatistic
     {
-        public CounterStatistic(CounterTypes statType, uint statValue)
+        public CounterStatistic(uint statValue)
         {
-            this.StatType = statType;
             this.StatValue = statValue;
         }
 
-        public CounterTypes StatType { get; private set; }
-
-        public uint StatValue { get; set; }
+        public uint StatValue { get; private set; }
     }
 }

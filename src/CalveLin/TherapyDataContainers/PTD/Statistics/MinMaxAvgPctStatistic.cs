@@ -8,14 +8,11 @@ namespace CalveLin.TherapyDataContainers.PTD.Statistics
     [Serializable]
     public class MinMaxAvgPctStatistic
     {
-        public MinMaxAvgPctStatistic(MMAPTypes statType, float statValue)
+        public MinMaxAvgPctStatistic(float statValue)
         {
-            this.StatType = statType;
             this.StatValue = statValue;
         }
 
-        public MMAPTypes StatType { get; private set; }
-
-        public float StatValue { get; set; }
+        public float StatValue { get; private set; }
     }
 }

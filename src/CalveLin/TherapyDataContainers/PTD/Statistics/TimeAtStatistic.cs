@@ -8,14 +8,11 @@ namespace CalveLin.TherapyDataContainers.PTD.Statistics
     [Serializable]
     public class TimeAtStatistic
     {
-        public TimeAtStatistic(TimeAtTypes statType, TimeSpan statValue)
+        public TimeAtStatistic(TimeSpan statValue)
         {
-            this.StatType = statType;
             this.StatValue = statValue;
         }
 
-        public TimeAtTypes StatType { get; private set; }
-
-        public TimeSpan StatValue { get; set; }
+        public TimeSpan StatValue { get; private set; }
     }
 }

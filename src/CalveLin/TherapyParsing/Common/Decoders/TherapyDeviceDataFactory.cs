@@ -58,7 +58,7 @@ namespace CalveLin.TherapyParsing.Common.Decoders
             var largeLeakStarts = new List<TimeSpan>();
             var variableBreathingStarts = new List<TimeSpan>();
             TimeSpan? connectionStart = null;
-            bool makeConnections = session.PatientConnections == null || session.PatientConnections.Count == 0;
+            bool makeConnections = session.PatientConnections.Count == 0;
 
             foreach (DeviceEvent deviceEvent in session.EventLog.OrderBy(e => e.EventRelativeTime))
             {

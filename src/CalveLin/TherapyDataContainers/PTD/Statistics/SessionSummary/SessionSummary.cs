@@ -18,17 +18,17 @@ namespace CalveLin.TherapyDataContainers.PTD.Statistics.SessionSummary
         /// </summary>
         public void SetStatistic(CounterTypes statType, uint value)
         {
-            this.counters[statType] = new CounterStatistic(statType, value);
+            this.counters[statType] = new CounterStatistic(value);
         }
 
         public void SetStatistic(MMAPTypes statType, float value)
         {
-            this.mmaps[statType] = new MinMaxAvgPctStatistic(statType, value);
+            this.mmaps[statType] = new MinMaxAvgPctStatistic(value);
         }
 
         public void SetStatistic(TimeAtTypes statType, TimeSpan value)
         {
-            this.timeAts[statType] = new TimeAtStatistic(statType, value);
+            this.timeAts[statType] = new TimeAtStatistic(value);
         }
 
         /// <summary>
