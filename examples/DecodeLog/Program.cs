@@ -44,13 +44,16 @@ namespace DecodeLog
             Console.WriteLine("Invalid packets: {0}", download.InvalidPackets.Count);
             foreach (var packet in download.InvalidPackets)
             {
-                Console.WriteLine("  {0}: {1}", packet.PacketType, string.Join("; ", packet.Errors));
+                foreach (var error in packet.Errors)
+                {
+                    Console.WriteLine("  {0}: {1} (value {2}, expected {3}) {4}", packet.PacketType, error.ErrorType, error.Value, error.ExpectedValue, error.Message);
+                }
             }
 
             Console.WriteLine("Device diagnostics: {0}", download.DeviceDiagnostics.Count);
             foreach (var diagnostic in download.DeviceDiagnostics)
             {
-                Console.WriteLine("  {0}", diagnostic);
+                Console.WriteLine("  {0} code 0x{1:X2} at {2:u}", diagnostic.Category, diagnostic.Code, diagnostic.Timestamp);
             }
 
             foreach (TherapySession session in ptd.Sessions)
@@ -67,7 +70,25 @@ namespace DecodeLog
                     Console.WriteLine("  setting {0} = {1}", setting.Key, setting.Value);
                 }
 
-                Console.WriteLine("  summary: {0}", session.TherapyDeviceSummary);
+                var summary = session.TherapyDeviceSummary;
+                if (summary != null)
+                {
+                    Console.WriteLine("  summary {0}:", summary.GetType().Name);
+                    foreach (var type in Enum.GetValues(typeof(MMAPTypes)).Cast<MMAPTypes>().Where(t => summary.FindStatistic(t) != null))
+                    {
+                        Console.WriteLine("    {0} = {1}", type, summary.FindStatistic(type).StatValue);
+                    }
+
+                    foreach (var type in Enum.GetValues(typeof(CounterTypes)).Cast<CounterTypes>().Where(t => summary.FindStatistic(t) != null))
+                    {
+                        Console.WriteLine("    {0} = {1}", type, summary.FindStatistic(type).StatValue);
+                    }
+
+                    foreach (var type in Enum.GetValues(typeof(TimeAtTypes)).Cast<TimeAtTypes>().Where(t => summary.FindStatistic(t) != null))
+                    {
+                        Console.WriteLine("    {0} = {1}", type, summary.FindStatistic(type).StatValue);
+                    }
+                }
             }
 
             Console.WriteLine("Essential bytes: {0}", essential.Count);

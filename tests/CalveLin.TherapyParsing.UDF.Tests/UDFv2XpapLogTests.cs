@@ -9,11 +9,10 @@ using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
 using CalveLin.TherapyDataContainers.PTD.Periodic;
-using CalveLin.TherapyDataContainers.PTD.Statistics;
+using CalveLin.TherapyDataContainers.PTD.Statistics.Histogram;
 using CalveLin.TherapyDataContainers.PTD.Statistics.SessionSummary;
 using CalveLin.TherapyParsing.UDF.Decoders;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace CalveLin.TherapyParsing.UDF.Tests
 {
@@ -29,71 +28,99 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         private static readonly DateTime Start1 = new DateTime(2024, 3, 1, 22, 0, 0);
         private static readonly DateTime Start2 = Start1.AddDays(1);
 
-        private readonly ITestOutputHelper output;
-
-        public UDFv2XpapLogTests(ITestOutputHelper output)
+        [Fact]
+        public void Fcv2LogDecodesSessionsWithEventsSettingsSummariesHistogramAndWaveform()
         {
-            this.output = output;
+            var (download, ptd) = Decode(UdfLog.Log(
+                Fc2Session(1, Start1, 95), Fc2Details(1, Start1), Periodic(2, 1, Start1, 5),
+                Fc2Session(2, Start2, 105), Fc2Details(2, Start2), Periodic(2, 2, Start2, 5)));
+
+            Assert.Empty(download.InvalidPackets);
+            Assert.Equal(2, ptd.Sessions.Count);
+            var session = ptd.Sessions.Single(s => s.SessionID == 1);
+            Assert.Equal(TherapyModes.AutoCpapPlusFlex, session.TherapyMode);
+            Assert.Equal(TimeSpan.FromSeconds(3720), session.Duration);
+            Assert.Equal("15", session.Prescription["AutoSetMaximumPressureSetting"]);
+            Assert.Equal("-5", session.Prescription["Time Zone Offset"]);
+            Assert.Equal(2f, session.EventLog.OfType<SettingsChangeEvent>().Single(e => e.Type == SettingsChangeEventType.FlexSetting).Value);
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ObstructedAirwayApnea && e.EventRelativeTime == TimeSpan.FromSeconds(640));
+            var summary = Assert.IsType<Q50SeriesSummary>(session.TherapyDeviceSummary);
+            Assert.Equal(6f, summary.GetStatistic(MMAPTypes.EventIndexApneas), 3);
+            Assert.Equal(11f, summary.GetStatistic(MMAPTypes.NinetiethPercentilePressure), 3);
+            Assert.Equal(9.5f, summary.GetStatistic(MMAPTypes.AveragePressure), 3);
+            Assert.Equal(10.5f, ptd.Sessions.Single(s => s.SessionID == 2).TherapyDeviceSummary.GetStatistic(MMAPTypes.AveragePressure), 3);
+            var at10 = session.PressureHistogram.Single(h => h.Pressure == 10);
+            Assert.Equal(2700u, at10.FindCounterInHistogram(HistogramCounterTypes.Time).StatValue);
+            Assert.Equal(5u, at10.FindCounterInHistogram(HistogramCounterTypes.SnoreCount).StatValue);
+            Assert.True(session.HasPeriodicData);
+            Assert.Equal(PeriodicChannelTypes.FlowRate, ((PeriodicChannel)Assert.Single(ptd.ChannelSets[1])).ChannelInfo.ChannelType);
         }
 
         [Fact]
-        public void Dump()
+        public void Fcv4LogDecodesSessionsWithEventsSettingsSummariesHistogramAndWaveform()
         {
-            foreach (var log in new[] { Fc2Log(), Fc4Log() })
-            {
-                var (download, ptd) = Decode(log);
-                output.WriteLine("invalid {0}", download.InvalidPackets.Count);
-                foreach (var p in download.InvalidPackets)
-                {
-                    output.WriteLine("  {0} {1}", p.PacketType, string.Join("; ", p.Errors.Select(e => e.ErrorType + " " + e.ToString())));
-                }
-
-                foreach (var c in download.ConfigPayloads)
-                {
-                    output.WriteLine("config {0}", c.GetType().Name);
-                }
-
-                foreach (TherapySession s in ptd.Sessions)
-                {
-                    output.WriteLine("session {0} {1} {2} {3} {4} {5} periodic {6}", s.SessionID, s.SessionStartTime, s.Duration, s.TherapyMode, s.StartCondition, s.StopCondition, s.HasPeriodicData);
-                    foreach (var e in s.EventLog)
-                    {
-                        output.WriteLine("  {0} {1} {2}", e.EventRelativeTime, e.GetType().Name, e is SettingsChangeEvent sce ? sce.Type + "=" + sce.Value : e is TherapyEvent te ? te.Type.ToString() : e is StateChangeEvent st ? st.Type.ToString() : e is PressurePointEvent pp ? pp.Type + "=" + pp.Pressure : e is DurationBasedTherapyEvent d ? d.Type + " " + d.Duration : e is FlowEvent f ? f.Type + "=" + f.Value : "");
-                    }
-
-                    foreach (var kv in s.Prescription)
-                    {
-                        output.WriteLine("  rx {0}={1}", kv.Key, kv.Value);
-                    }
-
-                    output.WriteLine("  summary {0}", s.TherapyDeviceSummary?.GetType().Name);
-                    foreach (MMAPTypes t in Enum.GetValues(typeof(MMAPTypes)))
-                    {
-                        var v = s.TherapyDeviceSummary.FindStatistic(t);
-                        if (v != null)
-                        {
-                            output.WriteLine("  mmap {0}={1}", t, v.StatValue);
-                        }
-                    }
-
-                    output.WriteLine("  histogram {0}", s.PressureHistogram == null ? "none" : string.Join(",", s.PressureHistogram.Select(h => h.HistogramPressureType + "@" + h.Pressure)));
-                }
-            }
-        }
-
-        private static byte[] Fc2Log()
-        {
-            return UdfLog.Log(
-                Fc2Session(1, Start1, 95), Fc2Details(1, Start1), Periodic(2, 1, Start1, 5),
-                Fc2Session(2, Start2, 105), Fc2Details(2, Start2), Periodic(2, 2, Start2, 5),
-                UdfLog.GetConfigResponse(2, Xpap, 3, 0, UdfLog.Log(new byte[] { (byte)XpapFC3ConfigurationParameters.DeviceUsageParameters }, UdfLog.Be16(14), new byte[] { 10, 4, 0x0B }, UdfLog.Be32(20240401), new byte[] { 0x0C })));
-        }
-
-        private static byte[] Fc4Log()
-        {
-            return UdfLog.Log(
+            var (download, ptd) = Decode(UdfLog.Log(
                 Fc4Session(1, Start1, 95), Fc4Details(1, Start1), Periodic(4, 1, Start1, 2),
-                Fc4Session(2, Start2, 105), Fc4Details(2, Start2), Periodic(4, 2, Start2, 2));
+                Fc4Session(2, Start2, 105), Fc4Details(2, Start2), Periodic(4, 2, Start2, 2)));
+
+            Assert.Empty(download.InvalidPackets);
+            Assert.Equal(2, ptd.Sessions.Count);
+            var session = ptd.Sessions.Single(s => s.SessionID == 1);
+            Assert.Equal(TherapyModes.AutoPAP, session.TherapyMode);
+            Assert.Equal(SessionStopConditions.UserInterfaceButton, session.StopCondition);
+            Assert.Equal("6", session.Prescription["Minimum Pressure"]);
+            Assert.Equal("HeatedTube", session.Prescription["HumidificationMethod"]);
+            Assert.Equal(2f, session.EventLog.OfType<SettingsChangeEvent>().Single(e => e.Type == SettingsChangeEventType.Ramp).Value);
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.Obstructed && e.EventRelativeTime == TimeSpan.FromSeconds(650));
+            var summary = Assert.IsType<Q60AndTorchAutoSeriesSummary>(session.TherapyDeviceSummary);
+            Assert.Equal(4f, summary.GetStatistic(MMAPTypes.OBSTRUCTED_AIRWAY_APNEA_INDEX), 3);
+            Assert.Equal(25f, summary.GetStatistic(MMAPTypes.LEAK), 3);
+            Assert.Equal(9.5f, summary.GetStatistic(MMAPTypes.PRESSURE), 3);
+            Assert.Equal(10.5f, ptd.Sessions.Single(s => s.SessionID == 2).TherapyDeviceSummary.GetStatistic(MMAPTypes.PRESSURE), 3);
+            var at8 = session.PressureHistogram.Single(h => h.Pressure == 8);
+            Assert.Equal(1800u, at8.FindCounterInHistogram(HistogramCounterTypes.SecondsAtPressure).StatValue);
+            Assert.Equal(5u, session.PressureHistogram.Single(h => h.Pressure == 10).FindCounterInHistogram(HistogramCounterTypes.SnoresAtPressure).StatValue);
+            Assert.True(session.HasPeriodicData);
+            Assert.Equal(PeriodicChannelTypes.Pressure, ((PeriodicChannel)Assert.Single(ptd.ChannelSets[1])).ChannelInfo.ChannelType);
+        }
+
+        [Fact]
+        public void Fcv3DeviceUsageResponseAddsItsDeviceStatusToTheDownload()
+        {
+            var payload = UdfLog.Log(new byte[] { (byte)XpapFC3ConfigurationParameters.DeviceUsageParameters }, UdfLog.Be16(14), new byte[] { 10, 4, 0x0B }, UdfLog.Be32(0), new byte[] { 0x0C });
+
+            var (download, _) = Decode(UdfLog.Log(Fc2Session(1, Start1, 95), UdfLog.GetConfigResponse(2, Xpap, 3, 0, payload)));
+
+            Assert.Empty(download.InvalidPackets);
+            var status = Assert.IsType<UDFvNDeviceStatusGetConfigResponse>(Assert.Single(download.ConfigPayloads)).DeviceStatus;
+            Assert.Equal("14", status[DevicePropertyNames.NumAutoTrialDays]);
+            Assert.Equal("4", status[DevicePropertyNames.NumAutoTrialDaysUsed]);
+            Assert.Equal("1", status[DevicePropertyNames.IsInAutoCheckMode]);
+            Assert.Equal("0", status[DevicePropertyNames.IsInAutoTrialMode]);
+            Assert.Equal("1", status[DevicePropertyNames.IsBiLevelCapable]);
+            Assert.Equal("0", status[DevicePropertyNames.IsAutoCheckCapable]);
+        }
+
+        [Theory]
+        [InlineData(UDFParserErrorType.BadBCCComputedValue)]
+        [InlineData(UDFParserErrorType.UnexpectedNullValue)]
+        public void BadHeaderBccOrDetailsWithoutItsSessionIsThatPacketsErrorWhileTheRestDecode(UDFParserErrorType error)
+        {
+            var bccBroken = error == UDFParserErrorType.BadBCCComputedValue;
+            var details = Fc4Details(bccBroken ? 2u : 3u, Start2);
+            if (bccBroken)
+            {
+                details[15]++;
+            }
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(UdfLog.Log(
+                Fc4Session(1, Start1, 95), Fc4Details(1, Start1), Fc4Session(2, Start2, 105), details));
+
+            var bad = Assert.Single(download.InvalidPackets);
+            Assert.Equal(SessionPacketLogs.UdfLogTypeSuperComplianceDetails, ((UDFSessionPacket)bad).LogID);
+            Assert.Equal(error, Assert.Single(bad.Errors).ErrorType);
+            Assert.Equal(3, download.ValidPackets.Count);
+            Assert.Equal(2, download.Sessions.Count);
         }
 
         private static (UDFDownload, PatientTherapyDeviceData) Decode(byte[] log)
