@@ -1,11 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using CalveLin.TherapyDataContainers.DataParsing.Common.Interfaces;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyParsing.UDF.Decoders;
 using Xunit;
@@ -27,7 +27,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var compliance = ConvertTests.V2Session(7, Start);
             var damaged = ConvertTests.V2Session(8, Start.AddDays(1));
             damaged[damaged.Length - 1]++;
-            var waveform = UdfLog.Periodic(2, Xpap, 2, (byte)SessionPacketLogs.PeriodicWaveform, 7, UdfLog.Time(Start.AddSeconds(120)), 2, 1, new[] { ((byte)0, 25, (byte)0) }, 0, new byte[50]);
+            var waveform = UdfLog.Periodic(2, Xpap, 2, (byte)SessionPacketLogs.UdfLogTypePeriodicWaveform, 7, UdfLog.Time(Start.AddSeconds(120)), 2, 1, new[] { ((byte)0, 25, (byte)0) }, 0, new byte[50]);
             var errorLog = UdfLog.V2Event(Xpap, 2, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, UdfLog.Time(Start), UdfLog.Log(new byte[] { 1 }, UdfLog.Be32(UdfLog.Time(Start)), UdfLog.Be32(0x1234)));
             var factory = new UnifiedDeviceDataFormatFactory(2);
             var download = (UDFDownload)factory.Create(UdfLog.Log(damaged, waveform, errorLog, compliance));

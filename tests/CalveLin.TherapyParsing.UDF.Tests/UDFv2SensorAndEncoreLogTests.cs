@@ -1,8 +1,5 @@
 using System;
-using System.Linq;
-using CalveLin.TherapyDataContainers;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
-using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD.Periodic;
@@ -36,23 +33,18 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         }
 
         [Fact]
-        public void SensorLogFillsTheSessionChannelsAndEncoreErrorLogGivesDiagnostics()
+        public void SensorLogFillsTheSessionChannelsWithItsSamples()
         {
-            var id = (byte)Enum.GetValues<EncoreFC0ErrorIDs>().Cast<int>().First();
-            var log = UdfLog.Log(ConvertTests.V2Session(1, Start), Sensor(1), ErrorLog(id, Start.AddMinutes(30), 0xAB, 0xCD));
-
-            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(log);
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(UdfLog.Log(ConvertTests.V2Session(1, Start), Sensor(1)));
 
             Assert.Empty(download.InvalidPackets);
             Assert.True(download.FindSession(1).HasPeriodicData);
             Assert.Equal(2, download.ChannelSets[1].Count);
             var heartRate = Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.HeartRate).WaveLets.Values);
-            Assert.Equal((Start.AddSeconds(60), new[] { 60, 61 }), (heartRate.Start, heartRate.Samples.ToArray()));
+            Assert.Equal(Start.AddSeconds(60), heartRate.Start);
+            Assert.Equal(new[] { 60, 61 }, heartRate.Samples);
             var saturation = Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.O2Saturation).WaveLets.Values);
             Assert.Equal(new[] { 97, 96 }, saturation.Samples);
-            var error = Assert.Single(download.DeviceDiagnostics);
-            Assert.Equal((DeviceDiagnosticCategory.Error, id, Start.AddMinutes(30)), (error.Category, (byte)error.Code, error.Timestamp));
-            Assert.Equal(new byte[] { 0xAB, 0xCD }, error.Data);
         }
 
         [Fact]
@@ -66,15 +58,20 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.False(download.ChannelSets.ContainsKey(2));
         }
 
+        /// <summary>
+        /// EncoreFC0ErrorIDs defines no ID (src/ names none), so every record of this error log
+        /// is refused.
+        /// </summary>
         [Fact]
-        public void EncoreErrorRecordWithAnUnknownIdIsInvalidWithUnrecognizedEvent()
+        public void EncoreErrorRecordWithAnUndefinedIdIsInvalidWithUnrecognizedEventWhileTheRestDecode()
         {
-            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(UdfLog.Log(ConvertTests.V2Session(1, Start), ErrorLog(0xFF, Start)));
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(UdfLog.Log(ConvertTests.V2Session(1, Start), ErrorLog(0x01, Start.AddMinutes(30), 0xAB), Sensor(1)));
 
             var invalid = Assert.Single(download.InvalidPackets);
-            Assert.Equal(UDFParserErrorType.UnrecognizedEvent, Assert.Single(invalid.Errors).ErrorType);
+            Assert.Equal((FamilyTypes.EncoreFamily, UDFParserErrorType.UnrecognizedEvent), (invalid.Family, Assert.Single(invalid.Errors).ErrorType));
             Assert.Empty(download.DeviceDiagnostics);
             Assert.Single(download.Sessions);
+            Assert.Equal(2, download.ChannelSets[1].Count);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
@@ -38,7 +37,8 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var heartRate = download.FindPeriodicChannel(1, PeriodicChannelTypes.HeartRate);
             Assert.Equal(1000u, heartRate.ChannelInfo.SamplePeriod);
             var wavelet = Assert.Single(heartRate.WaveLets.Values);
-            Assert.Equal((Start.AddSeconds(60), new[] { 60, 61, 62, 63 }), (wavelet.Start, wavelet.Samples.ToArray()));
+            Assert.Equal(Start.AddSeconds(60), wavelet.Start);
+            Assert.Equal(new[] { 60, 61, 62, 63 }, wavelet.Samples);
             Assert.Equal(new[] { 97, 96, 95, 94 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.O2Saturation).WaveLets.Values).Samples);
         }
 

@@ -1,7 +1,7 @@
 namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2
 {
     /// <summary>
-    /// TODO
+    /// The error IDs of the Encore family FCV 0 error log.
     /// </summary>
     public enum EncoreFC0ErrorIDs
     {
