@@ -4,54 +4,68 @@ namespace CalveLin.TherapyDataContainers
     /// How the delivered air is humidified.
     /// </summary>
     /// <remarks>
-    /// Decoders take the method code from the device field and accept it only when it is a
-    /// defined value: 0 and 1 are the reservoir humidifiers, 2 the heated tube.
+    /// Decoders take the 3-bit method code from the device field and accept it only when it is a
+    /// defined value: 0 and 1 are the reservoir humidifiers, 2 the heated tube. The summary
+    /// builders keep one time total per code in code order: classic, system one, heated tube,
+    /// passover, disconnected, error. The decoders and their readers name the same code in
+    /// different ways, so all names of one code share its value (the name order within a code
+    /// only picks the one ToString returns).
     /// </remarks>
     public enum HumidificationMethod
     {
+        // Reservoir humidifier, classic.
+        CLASSIC = 0,
+        ClassicHumidifier = 0,
+        SysOneClassic = 0,
         InlineReservoirPassOver = 0,
+        Classic = 0,
+        Humidifier = 0,
+        HumidAir = 0,
+
+        // Reservoir humidifier, system one.
+        SYSTEM_ONE = 1,
+        SystemOneHumidifier = 1,
+        SysOneHotTube = 1,
+        SystemOne = 1,
         ExternalReservoirBubbleThrough = 1,
+        None = 1,
+        NoHumidifier = 1,
+        Off = 1,
+        Disabled = 1,
+        A_5000 = 1,
+        HeatedWire = 1,
+
+        // Heated tube.
+        HeatedTubeHumidifier = 2,
+        HEATED_TUBE = 2,
+        Integrated = 2,
         HeatedTube = 2,
-        Disabled = 3,
-        HumidAir = 4,
-        Integrated = 5,
+        B_5000 = 2,
+        SystemOneHeatedTube = 2,
+        HumidTherm = 2,
+        DynamicHumidifier = 2,
+        AdvancedHeated = 2,
+
+        PASSOVER = 3,
+        PassoverHumidifier = 3,
+        Passover = 3,
+
+        DISCONNECTED = 4,
+        DisconnectedHumidifier = 4,
+        Disconnected = 4,
+        Pulmonary = 4,
+
+        ERROR = 5,
+        Error = 5,
+        ErrorHumidifier = 5,
+
+        UNKNOWN = 6,
         Unknown = 6,
-        ClassicHumidifier = 7,
-        SystemOneHumidifier = 8,
-        Passover = 9,
-        Disconnected = 10,
-        Error = 11,
-        Off = 12,
-        SystemOneHeatedTube = 13,
-        NotSupported = 14,
-        SysOneClassic = 15,
-        SysOneHotTube = 16,
-        Pulmonary = 17,
-        HeatedWire = 18,
-        NotApplicable = 19,
-        HumidTherm = 20,
-        Classic = 21,
-        SystemOne = 22,
-        B_5000 = 23,
-        A_5000 = 24,
-        None = 25,
-        Humidifier = 26,
-        HeatedTubeHumidifier = 27,
-        UNKNOWN = 28,
-        CLASSIC = 29,
-        SYSTEM_ONE = 30,
-        HEATED_TUBE = 31,
-        PASSOVER = 32,
-        DISCONNECTED = 33,
-        ERROR = 34,
-        Nothing = 35,
-        DynamicHumidifier = 36,
-        PassoverHumidifier = 37,
-        DisconnectedHumidifier = 38,
-        ErrorHumidifier = 39,
-        Undefined = 40,
-        AdvancedHeated = 41,
-        NoHumidifier = 42,
-        QSeriesHumidifier = 43
+
+        NotSupported = 8,
+        NotApplicable = 9,
+        Nothing = 10,
+        Undefined = 11,
+        QSeriesHumidifier = 12
     }
 }

@@ -3,25 +3,29 @@ namespace CalveLin.TherapyDataContainers
     /// <summary>
     /// Therapy modes a device can deliver.
     /// </summary>
+    /// <remarks>
+    /// A mode that one family's parser sets and another part of the same data flow tests under a
+    /// different name has one value under both names.
+    /// </remarks>
     public enum TherapyModes
     {
-        CPAP_AUTO = 0,
         CPAP_AUTO_FOR_HER = 1,
         CPAP_AUTO_NON_USER = 2,
         BILEVEL_AUTO = 3,
         BILEVEL_AUTO_NON_USER = 4,
         Unknown = 5,
         CPAP = 6,
+        Cpap = CPAP,
         CpapLeakComp = 7,
         CpapWithFlex = 8,
         CpapLeakcompWithFlex = 9,
-        AutoAdjustCPAP = 10,
+        CPAP_AUTO = 10,
+        AutoAdjustCPAP = CPAP_AUTO,
         AutoAdjustCPAPWithFlex = 11,
         AdaptPAP = 12,
         AdaptPAPWithFlex = 13,
         AutoAdjustCppapWithCmode = 14,
         IntelligentVolAssured = 15,
-        Bilevel = 16,
         SinglePressureContinuousPositiveAirwayPressure = 17,
         BiLevelPositiveAirwayPressureAutoPatientCircuit = 18,
         BiLevelOptionsObsolete = 19,
@@ -42,7 +46,8 @@ namespace CalveLin.TherapyDataContainers
         CPAPChecked = 34,
         APAPCPAP = 35,
         SoftCPAP = 37,
-        BiLevel = 38,
+        Bilevel = 38,
+        BiLevel = Bilevel,
         SpontBiLevel = 39,
         SpontTimedBiLevel = 40,
         ProportionalSupport = 41,
@@ -88,8 +93,8 @@ namespace CalveLin.TherapyDataContainers
         AutoBiLevelPlusFlex = 81,
         AutoBiLevelPlusCflex = 82,
         ASVAutomatic = 36,
-        AutoCPAP = 83,
-        AutoBilevel = 84,
+        AutoCpap = 83,
+        AutoCPAP = AutoCpap,
         CPAPCheck = 85,
         AutoCPAPCheckInterleaf = 86,
         SoftPAP = 87,
@@ -123,10 +128,8 @@ namespace CalveLin.TherapyDataContainers
         BiLevelAVAPSAS = 115,
         BiLevelAVAPSASF = 116,
         VENT_AVAPS_S = 117,
-        Cpap = 118,
         CpapCheck = 119,
         CpapEzStart = 120,
-        AutoCpap = 121,
         EzAutoStart = 122,
         AsvAutoEzResp = 123,
         AdvancedBilevel = 124,
@@ -144,7 +147,8 @@ namespace CalveLin.TherapyDataContainers
         AVAPS_FlexPlus = 136,
         AutoCPAP_FlexPlusNaps = 137,
         AutoCPAP_RampPlus = 138,
-        AutoBiLevel = 139,
+        AutoBilevel = 139,
+        AutoBiLevel = AutoBilevel,
         AutoBiLevel_FlexPlusNaps = 140,
         AutoBiLevel_RampPlus = 141
     }
