@@ -7,6 +7,8 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3
     {
         CFlex = 0,
         Flex = 1,
-        CFlexPlus = 2
+        CFlexPlus = 2,
+        None = 3,
+        AVAPS = 4
     }
 }

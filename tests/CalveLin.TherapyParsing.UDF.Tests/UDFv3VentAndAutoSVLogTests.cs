@@ -1,0 +1,230 @@
+using System;
+using System.Linq;
+using CalveLin.TherapyDataContainers;
+using CalveLin.TherapyDataContainers.DataParsing.UDF;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
+using CalveLin.TherapyDataContainers.Exception;
+using CalveLin.TherapyDataContainers.PTD;
+using CalveLin.TherapyDataContainers.PTD.Events;
+using CalveLin.TherapyDataContainers.PTD.Statistics.SessionSummary;
+using CalveLin.TherapyParsing.UDF.Decoders;
+using Xunit;
+
+namespace CalveLin.TherapyParsing.UDF.Tests
+{
+    /// <summary>
+    /// Version 3 ventilator (FCV 6) and AutoSV (FCV 3) logs. Each session is a super compliance
+    /// packet (begin, prescription, alarms, connect at 60 s with a heated tube, an hour of
+    /// therapy with its statistics, end 60 s later) and a details packet; each log also carries
+    /// an error log and a device log.
+    /// </summary>
+    public class UDFv3VentAndAutoSVLogTests
+    {
+        private const byte Vent = (byte)FamilyTypes.VentilatorFamily;
+        private const byte AutoSV = (byte)FamilyTypes.AutoSVFamily;
+        private static readonly DateTime Start1 = new DateTime(2024, 5, 1, 22, 0, 0);
+        private static readonly DateTime Start2 = Start1.AddDays(1);
+
+        /// <summary>Connect: 60 s after begin, heated tube at setting 3 with humidity level 2.</summary>
+        private static readonly byte[] Connect = UdfLog.Log(UdfLog.Be16(60), new byte[] { 0x40, 0x68 });
+
+        [Fact]
+        public void VentilatorLogDecodesSessionsWithDetailsSettingsSummariesAndDiagnostics()
+        {
+            var log = UdfLog.Log(
+                VentSession(1, Start1, CpapPrescription(0), 6, 80),
+                VentDetails(1, Start1),
+                VentSession(2, Start2, BiLevelPrescription(), 7, 48, 56, 8, 96, 104),
+                VentDetails(2, Start2),
+                DiagnosticLogs(Vent, 6));
+            var factory = new UnifiedDeviceDataFormatFactory(3);
+            var download = (UDFDownload)factory.Create(log);
+            var ptd = new PatientTherapyDeviceData();
+
+            factory.Convert(ptd, download);
+
+            Assert.Empty(download.InvalidPackets);
+            AssertDiagnostics(download);
+            Assert.Equal(2, ptd.Sessions.Count);
+            var session = ptd.Sessions.Single(s => s.SessionID == 1);
+            Assert.Equal(TherapyModes.CPAP, session.TherapyMode);
+            Assert.Equal(SessionStartConditions.DeviceDetect, session.StartCondition);
+            Assert.Equal(SessionStopConditions.OnOffSwitch, session.StopCondition);
+            Assert.Equal(TimeSpan.FromSeconds(3720), session.Duration);
+            Assert.Equal("10", session.Prescription["CPAP"]);
+            Assert.Equal("15", session.Prescription["Ramp Time"]);
+            Assert.Equal("30 sec", session.Prescription["ApneaAlarmSetting"]);
+            Assert.Equal("15 sec", session.Prescription["PatientDisconnectAlarmSetting"]);
+            Assert.Contains(session.EventLog.OfType<SettingsChangeEvent>(), e => e.Type == SettingsChangeEventType.CPAP && e.Value == 10f && e.EventRelativeTime == TimeSpan.FromSeconds(60));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ObstructiveApneaAHI && e.EventRelativeTime == TimeSpan.FromSeconds(590));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ApneaAlarm && e.EventRelativeTime == TimeSpan.FromSeconds(750));
+            Assert.Contains(session.EventLog.OfType<PressurePointEvent>(), e => e.Type == PressurePointEventType.CPAP && e.Pressure == 10f && e.EventRelativeTime == TimeSpan.FromSeconds(60));
+            var summary = Assert.IsType<DreamstationVentSeriesSummary>(session.TherapyDeviceSummary);
+            Assert.Equal(10f, summary.GetStatistic(MMAPTypes.RxCPAP), 3);
+            Assert.Equal(10f, summary.GetStatistic(MMAPTypes.AverageCpap), 3);
+            Assert.Equal(2f, summary.GetStatistic(MMAPTypes.LongObstructiveAirwayApneaIndex), 3);
+            Assert.Equal(25f, summary.GetStatistic(MMAPTypes.LeakAverage), 3);
+            Assert.Equal(35f, summary.GetStatistic(MMAPTypes.AverageTiTot), 3);
+            Assert.Equal(TimeSpan.FromSeconds(3600), summary.GetStatistic(TimeAtTypes.Heated_Tube));
+            var biLevel = ptd.Sessions.Single(s => s.SessionID == 2);
+            Assert.Equal(TherapyModes.BiLevelST, biLevel.TherapyMode);
+            Assert.Equal("12", biLevel.Prescription["IPAP"]);
+            Assert.Contains(biLevel.EventLog.OfType<PressurePointEvent>(), e => e.Type == PressurePointEventType.IPAP && e.Pressure == 12f);
+            var biLevelSummary = Assert.IsType<DreamstationVentSeriesSummary>(biLevel.TherapyDeviceSummary);
+            Assert.Equal(6f, biLevelSummary.GetStatistic(MMAPTypes.AverageEmap), 3);
+            Assert.Equal(12f, biLevelSummary.GetStatistic(MMAPTypes.AverageIpap), 3);
+        }
+
+        [Fact]
+        public void AutoSVLogDecodesSessionsWithDetailsSettingsSummariesAndDiagnostics()
+        {
+            var log = UdfLog.Log(AutoSVSession(1, Start1, 0), AutoSVDetails(1, Start1), AutoSVSession(2, Start2, 0), AutoSVDetails(2, Start2), DiagnosticLogs(AutoSV, 3));
+            var factory = new UnifiedDeviceDataFormatFactory(3);
+            var download = (UDFDownload)factory.Create(log);
+            var ptd = new PatientTherapyDeviceData();
+
+            factory.Convert(ptd, download);
+
+            Assert.Empty(download.InvalidPackets);
+            AssertDiagnostics(download);
+            Assert.Equal(2, ptd.Sessions.Count);
+            var session = ptd.Sessions.Single(s => s.SessionID == 1);
+            Assert.Equal(TherapyModes.AutoSVSoftPhase, session.TherapyMode);
+            Assert.Equal(TherapyModeVariantFlags.OptiStart, session.TherapyModeVariant);
+            Assert.Equal(SessionStartConditions.ManualTriggerFromDevice, session.StartCondition);
+            Assert.Equal(SessionStopConditions.ManualStopFromDevice, session.StopCondition);
+            Assert.Equal(TimeSpan.FromSeconds(3720), session.Duration);
+            Assert.Equal("Opti-Start", session.Prescription["Therapy Mode Variant"]);
+            Assert.Equal("5", session.Prescription["MinEPAPPressureSetting"]);
+            Assert.Equal("Auto", session.Prescription["BackupBreathSetting"]);
+            Assert.Equal("20 sec", session.Prescription["ApneaAlarmSetting"]);
+            Assert.Equal("60 sec", session.Prescription["PatientDisconnectAlarmSetting"]);
+            Assert.Contains(session.EventLog.OfType<SettingsChangeEvent>(), e => e.Type == SettingsChangeEventType.MinEPAPSetting && e.Value == 5f && e.EventRelativeTime == TimeSpan.FromSeconds(60));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ObstructedAirwayApnea && e.EventRelativeTime == TimeSpan.FromSeconds(590));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ExcessiveSnore && e.EventRelativeTime == TimeSpan.FromSeconds(650));
+            var summary = Assert.IsType<DreamstationAutoSVSeriesSummary>(session.TherapyDeviceSummary);
+            Assert.Equal(5f, summary.GetStatistic(MMAPTypes.Therapy_MinEPAP), 3);
+            Assert.Equal(3f, summary.GetStatistic(MMAPTypes.Therapy_ComfortSetting), 3);
+            Assert.Equal(4f, summary.GetStatistic(MMAPTypes.Therapy_Index_OA), 3);
+            Assert.Contains(ptd.Sessions.Single(s => s.SessionID == 2).EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ExcessiveSnore);
+            Assert.Equal(3f, summary.GetStatistic(MMAPTypes.Settings_Humidifier_HeatedTubeSetting_Avg), 3);
+            Assert.Equal(TimeSpan.FromSeconds(3600), summary.GetStatistic(TimeAtTypes.Usage_HumidifierHeatedTubeTotalTime));
+        }
+
+        [Theory]
+        [InlineData(Vent, UDFParserErrorType.BadTherapyMode)]
+        [InlineData(AutoSV, UDFParserErrorType.InvalidTherapyModeRx)]
+        public void PrescriptionWithUnknownTherapyModeIsThatPacketsErrorWhileTheRestDecode(byte family, UDFParserErrorType expected)
+        {
+            var log = family == Vent
+                ? UdfLog.Log(VentSession(1, Start1, CpapPrescription(9), 6, 80), VentSession(2, Start2, CpapPrescription(0), 6, 80), VentDetails(2, Start2))
+                : UdfLog.Log(AutoSVSession(1, Start1, 9), AutoSVSession(2, Start2, 0), AutoSVDetails(2, Start2));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(log);
+
+            var refused = Assert.Single(download.InvalidPackets);
+            Assert.Equal(1u, ((UDFSessionPacket)refused).SessionID);
+            var error = Assert.Single(refused.Errors);
+            Assert.Equal(expected, error.ErrorType);
+            Assert.Equal((byte)9, Convert.ToByte(error.Value));
+            var session = Assert.Single(download.Sessions.Cast<TherapySession>());
+            Assert.Equal(2u, session.SessionID);
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.EventRelativeTime == TimeSpan.FromSeconds(590));
+        }
+
+        /// <summary>CPAP 10 (mode attribute C-Flex+, no automated airway management), ramp 15 min.</summary>
+        private static byte[] CpapPrescription(byte mode)
+        {
+            return new byte[] { 0, 1, mode, 1, 1, (byte)VentFC6ComfortTypeCodes.CFlexPlus, 2, 1, 0, 3, 1, 80, 44, 1, 15 };
+        }
+
+        /// <summary>Bi-level S/T with no mode attribute function: EPAP 6, IPAP 12, automatic backup rate.</summary>
+        private static byte[] BiLevelPrescription()
+        {
+            return new byte[] { 0, 1, 1, 1, 1, (byte)VentFC6ComfortTypeCodes.None, 2, 1, 0, 4, 1, 48, 7, 1, 96, 15, 3, 0, 0, 0 };
+        }
+
+        /// <summary>
+        /// Ventilator session: the prescription, apnea alarm 30 s and disconnect alarm 15 s; one
+        /// connection of an hour with the given pressure statistics, 2 obstructed airway apneas
+        /// and average leak 25.
+        /// </summary>
+        private static byte[] VentSession(uint id, DateTime start, byte[] prescription, params byte[] pressureStatistics)
+        {
+            var alarms = new byte[] { 0, 1, 3, 2, 1, 1 };
+            var nonPressure = UdfLog.Log(UdfLog.Be16(2), new byte[12], new byte[] { 25, 0, 0, 15, 45, 80, 7 });
+            var payload = UdfLog.Log(
+                new byte[] { 0, 0x10 }, new byte[] { 1 }, prescription, new byte[] { 2 }, alarms,
+                new byte[] { 4 }, Connect, new byte[] { 5 }, UdfLog.Be16(3600), pressureStatistics, new byte[] { 10 }, nonPressure,
+                new byte[] { 3 }, UdfLog.Be16(60), new byte[] { 1, 22, 1, 45, 3 });
+            var dictionary = new (byte, byte)[] { (0, 1), (1, (byte)prescription.Length), (2, (byte)alarms.Length), (3, 7), (4, 4), (5, 2), (6, 1), (7, 2), (8, 2), (10, (byte)nonPressure.Length) };
+            return UdfLog.V3Event(Vent, 6, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, id, UdfLog.Time(start), dictionary, payload);
+        }
+
+        /// <summary>
+        /// An obstructed airway apnea logged at 600 s that began 10 s before, a two-minute
+        /// snapshot at 720 s (CPAP 10, EPAP 6, IPAP 12, leak 30, Ti/Tot 35) and an apnea alarm at 750 s.
+        /// </summary>
+        private static byte[] VentDetails(uint id, DateTime start)
+        {
+            var payload = UdfLog.Log(
+                new byte[] { 4 }, UdfLog.Be16(600), new byte[] { 10 },
+                new byte[] { 2 }, UdfLog.Be16(120), new byte[] { 80, 48, 96, 30, 15, 80, 7, 45, 40, 35, 2 },
+                new byte[] { 12 }, UdfLog.Be16(30));
+            var dictionary = new (byte, byte)[] { (4, 3), (2, 13), (12, 2) };
+            return UdfLog.V3Event(Vent, 6, (byte)SessionPacketLogs.UdfLogTypeSuperComplianceDetails, id, UdfLog.Time(start), dictionary, payload);
+        }
+
+        /// <summary>
+        /// AutoSV session: Opti-Start, max pressure 15, EPAP 5 to 10, PS 3 to 8, automatic backup
+        /// rate, Soft Phase 3, apnea alarm 20 s, disconnect alarm 60 s; one connection of an hour
+        /// with its pressure statistics and 4 obstructed airway apneas.
+        /// </summary>
+        private static byte[] AutoSVSession(uint id, DateTime start, byte mode)
+        {
+            var prescription = new byte[] { 0, 1, mode, 1, 1, 1, 2, 5, 120, 40, 80, 24, 64, 3, 3, 0, 0, 0, 46, 2, 0x20, 3 };
+            var alarms = new byte[] { 0, 1, 2, 1, 1, 0, 2, 1, 2 };
+            var nonPressure = UdfLog.Log(new byte[2], UdfLog.Be16(4), new byte[16], new byte[] { 40, 25, 60, 0, 0, 15, 45, 80, 7, 5 });
+            var payload = UdfLog.Log(
+                new byte[] { 0, 0x01 }, new byte[] { 1 }, prescription, new byte[] { 2 }, alarms,
+                new byte[] { 4 }, Connect, new byte[] { 8, 56, 48, 40, 32 }, new byte[] { 9 }, nonPressure, new byte[] { 5 }, UdfLog.Be16(3600),
+                new byte[] { 3 }, UdfLog.Be16(60), new byte[] { 1, 22, 1, 45, 3, 0, 0 });
+            var dictionary = new (byte, byte)[] { (0, 1), (1, (byte)prescription.Length), (2, (byte)alarms.Length), (3, 9), (4, 4), (5, 2), (8, 4), (9, (byte)nonPressure.Length) };
+            return UdfLog.V3Event(AutoSV, 3, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, id, UdfLog.Time(start), dictionary, payload);
+        }
+
+        /// <summary>An obstructed airway apnea logged at 600 s that began 10 s before, an excessive snore at 650 s.</summary>
+        private static byte[] AutoSVDetails(uint id, DateTime start)
+        {
+            var payload = UdfLog.Log(new byte[] { 5 }, UdfLog.Be16(600), new byte[] { 10, 9 }, UdfLog.Be16(50));
+            var dictionary = new (byte, byte)[] { (5, 3), (9, 2) };
+            return UdfLog.V3Event(AutoSV, 3, (byte)SessionPacketLogs.UdfLogTypeSuperComplianceDetails, id, UdfLog.Time(start), dictionary, payload);
+        }
+
+        /// <summary>
+        /// An error log entry (code 0x0123 at 22:30 with one extra byte 0xAB) and a device log
+        /// entry (code 0x0456 at 22:05, no extra data).
+        /// </summary>
+        private static byte[] DiagnosticLogs(byte family, byte fcv)
+        {
+            var error = UdfLog.Log(new byte[] { 0, 0x01, 0x23 }, UdfLog.Be32(UdfLog.Time(Start1.AddMinutes(30))), new byte[] { 0xAB });
+            var device = UdfLog.Log(new byte[] { 0, 0x04, 0x56 }, UdfLog.Be32(UdfLog.Time(Start1.AddMinutes(5))));
+            return UdfLog.Log(
+                UdfLog.V3Event(family, fcv, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, UdfLog.Time(Start1), new (byte, byte)[] { (0, 7) }, error),
+                UdfLog.V3Event(family, fcv, (byte)SessionPacketLogs.UdfLogTypeDevice, 0, UdfLog.Time(Start1), new (byte, byte)[] { (0, 6) }, device));
+        }
+
+        private static void AssertDiagnostics(UDFDownload download)
+        {
+            Assert.Equal(2, download.DeviceDiagnostics.Count);
+            var alarm = Assert.Single(download.DeviceDiagnostics, d => d.Category == DeviceDiagnosticCategory.Alarm);
+            Assert.Equal(0x0123, alarm.Code);
+            Assert.Equal(Start1.AddMinutes(30), alarm.Timestamp);
+            Assert.Equal(new byte[] { 0xAB }, alarm.Data);
+            var debug = Assert.Single(download.DeviceDiagnostics, d => d.Category == DeviceDiagnosticCategory.DebugLog);
+            Assert.Equal(0x0456, debug.Code);
+            Assert.Equal(Start1.AddMinutes(5), debug.Timestamp);
+        }
+    }
+}
