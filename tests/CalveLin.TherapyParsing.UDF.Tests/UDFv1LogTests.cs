@@ -28,10 +28,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         {
             var log = UdfLog.Log(CpapSession(), AutoSession(), DeviceLog(), ErrorLog());
 
-            var factory = new UnifiedDeviceDataFormatFactory(1);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-            factory.Convert(ptd, download);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             Assert.Equal(

@@ -39,11 +39,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 UdfLog.V2Event(AutoSV, fcv, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, 3, UdfLog.Time(Start2.AddDays(1)), (byte)AutosvComplianceEventCodes.Erased),
                 UdfLog.V2Event(AutoSV, fcv, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, UdfLog.Time(Start1), errorLog),
                 UdfLog.SetConfigRequest(2, AutoSV, fcv, (byte)AutosvConfigurationParameters.PatientAlarmSettings, 2, 0, 1));
-            var factory = new UnifiedDeviceDataFormatFactory(2);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-
-            factory.Convert(ptd, download);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             Assert.Equal(2, download.DeviceDiagnostics.Count);

@@ -36,7 +36,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 UdfLog.V2Event(Vent, 3, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, UdfLog.Time(Start1), errorLog),
                 UdfLog.SetConfigRequest(2, Vent, 3, UdfLog.Log(new byte[] { (byte)VentFC0ConfigurationParameters.Prescription }, YodaRx(100, new byte[2]))));
 
-            var (download, ptd) = Decode(log);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             var diagnostic = Assert.Single(download.DeviceDiagnostics);
@@ -65,7 +65,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 Session(1, 2, Start2, 1200),
                 Details(1, 2, Start2, MerlinRecord(1200, 100), MerlinRecord(1200, 100)));
 
-            var (download, ptd) = Decode(log);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             Assert.Equal(2, ptd.Sessions.Count);
@@ -91,7 +91,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 Session(5, 2, Start2, 1200),
                 Details(5, 2, Start2, OmnilabRecord(1200, 100, 0), OmnilabRecord(1200, 100, 0)));
 
-            var (download, ptd) = Decode(log);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             Assert.Equal(2, ptd.Sessions.Count);
@@ -123,14 +123,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2u, Assert.Single(download.Sessions).SessionID);
         }
 
-        private static (UDFDownload, PatientTherapyDeviceData) Decode(byte[] log)
-        {
-            var factory = new UnifiedDeviceDataFormatFactory(2);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-            factory.Convert(ptd, download);
-            return (download, ptd);
-        }
 
         private static byte[] T3(int seconds)
         {

@@ -31,7 +31,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Fact]
         public void Fcv2LogDecodesSessionsWithEventsSettingsSummariesHistogramAndWaveform()
         {
-            var (download, ptd) = Decode(UdfLog.Log(
+            var (download, ptd) = UdfLog.Decode(UdfLog.Log(
                 Fc2Session(1, Start1, 95), Fc2Details(1, Start1), Periodic(2, 1, Start1, 5),
                 Fc2Session(2, Start2, 105), Fc2Details(2, Start2), Periodic(2, 2, Start2, 5)));
 
@@ -59,7 +59,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Fact]
         public void Fcv4LogDecodesSessionsWithEventsSettingsSummariesHistogramAndWaveform()
         {
-            var (download, ptd) = Decode(UdfLog.Log(
+            var (download, ptd) = UdfLog.Decode(UdfLog.Log(
                 Fc4Session(1, Start1, 95), Fc4Details(1, Start1), Periodic(4, 1, Start1, 2),
                 Fc4Session(2, Start2, 105), Fc4Details(2, Start2), Periodic(4, 2, Start2, 2)));
 
@@ -89,7 +89,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         {
             var payload = UdfLog.Log(new byte[] { (byte)XpapFC3ConfigurationParameters.DeviceUsageParameters }, UdfLog.Be16(14), new byte[] { 10, 4, 0x0B }, UdfLog.Be32(0), new byte[] { 0x0C });
 
-            var (download, _) = Decode(UdfLog.Log(Fc2Session(1, Start1, 95), UdfLog.GetConfigResponse(2, Xpap, 3, 0, payload)));
+            var (download, _) = UdfLog.Decode(UdfLog.Log(Fc2Session(1, Start1, 95), UdfLog.GetConfigResponse(2, Xpap, 3, 0, payload)));
 
             Assert.Empty(download.InvalidPackets);
             var status = Assert.IsType<UDFvNDeviceStatusGetConfigResponse>(Assert.Single(download.ConfigPayloads)).DeviceStatus;
@@ -123,14 +123,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2, download.Sessions.Count);
         }
 
-        private static (UDFDownload, PatientTherapyDeviceData) Decode(byte[] log)
-        {
-            var factory = new UnifiedDeviceDataFormatFactory(2);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-            factory.Convert(ptd, download);
-            return (download, ptd);
-        }
 
         private static byte[] Be16s(params int[] values)
         {

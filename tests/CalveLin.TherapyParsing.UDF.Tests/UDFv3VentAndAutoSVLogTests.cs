@@ -38,11 +38,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 VentSession(2, Start2, BiLevelPrescription(), 7, 48, 56, 8, 96, 104),
                 VentDetails(2, Start2),
                 DiagnosticLogs(Vent, 6));
-            var factory = new UnifiedDeviceDataFormatFactory(3);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-
-            factory.Convert(ptd, download);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             AssertDiagnostics(download);
@@ -80,11 +76,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         public void AutoSVLogDecodesSessionsWithDetailsSettingsSummariesAndDiagnostics()
         {
             var log = UdfLog.Log(AutoSVSession(1, Start1, 0), AutoSVDetails(1, Start1), AutoSVSession(2, Start2, 0), AutoSVDetails(2, Start2), DiagnosticLogs(AutoSV, 3));
-            var factory = new UnifiedDeviceDataFormatFactory(3);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-
-            factory.Convert(ptd, download);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             AssertDiagnostics(download);

@@ -38,11 +38,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 DiagnosticLog(SessionPacketLogs.UdfLogTypeErrors, 0x0123, Start1.AddMinutes(30), 0xAB, 0xCD),
                 DiagnosticLog(SessionPacketLogs.UdfLogTypeDevice, 0x0042, Start2),
                 UdfLog.GetConfigResponse(3, Xpap, 6, 0, (byte)XpapFC6ConfigurationParameters.PerformanceCheck, 5, 2, 0x01, 0x02, 7, 0));
-            var factory = new UnifiedDeviceDataFormatFactory(3);
-            var download = (UDFDownload)factory.Create(log);
-            var ptd = new PatientTherapyDeviceData();
-
-            factory.Convert(ptd, download);
+            var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             var error = Assert.Single(download.DeviceDiagnostics, d => d.Category == DeviceDiagnosticCategory.Alarm);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CalveLin.TherapyDataContainers.DataParsing.UDF;
+using CalveLin.TherapyDataContainers.PTD;
+using CalveLin.TherapyParsing.UDF.Decoders;
 
 namespace CalveLin.TherapyParsing.UDF.Tests
 {
@@ -21,6 +24,16 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         public const byte SetConfigResponseType = 6;
 
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0);
+
+        /// <summary>Decodes a log as a program does: Create with its major version, then Convert.</summary>
+        public static (UDFDownload Download, PatientTherapyDeviceData Ptd) Decode(byte[] log)
+        {
+            var factory = new UnifiedDeviceDataFormatFactory(log[0]);
+            var download = (UDFDownload)factory.Create(log);
+            var ptd = new PatientTherapyDeviceData();
+            factory.Convert(ptd, download);
+            return (download, ptd);
+        }
 
         /// <summary>Joins packets (or payload pieces) into one byte array.</summary>
         public static byte[] Log(params byte[][] parts)
