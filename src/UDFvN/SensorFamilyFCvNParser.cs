@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Encore;
 using Encore.Utilities;
 
 using CalveLin.TherapyDataContainers.PTD;
