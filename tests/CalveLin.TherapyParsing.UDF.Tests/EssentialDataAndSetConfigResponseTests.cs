@@ -76,6 +76,18 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(error, Assert.Single(damaged.Errors).ErrorType);
         }
 
+        [Theory]
+        [InlineData(2, 2, UDFParserErrorType.BadGetConfigResponseValue)]
+        [InlineData(3, 6, UDFParserErrorType.UnrecognizedConfigStatus)]
+        public void SetConfigResponseStatusThatNoStatusNamesIsItsError(byte version, byte fcv, UDFParserErrorType error)
+        {
+            var response = UdfLog.SetConfigResponse(version, Xpap, fcv, 2);
+
+            var decoded = new UnifiedDeviceDataFormatFactory(version).DecodeSetConfigResponse(response.ToList());
+
+            Assert.Equal(error, Assert.Single(decoded.Errors).ErrorType);
+        }
+
         [Fact]
         public void SetConfigResponseOfAnotherMajorVersionIsAnInvalidPacket()
         {

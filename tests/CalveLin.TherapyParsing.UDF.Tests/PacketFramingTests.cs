@@ -40,6 +40,17 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         }
 
         [Theory]
+        [InlineData(2, UDFParserErrorType.BadUDFLogSessionValue)]
+        [InlineData(3, UDFParserErrorType.UnrecognizedPacketLogId)]
+        public void LogIdThatNoLogNamesIsThatPacketsError(byte version, UDFParserErrorType error)
+        {
+            var logId = (byte)(SessionPacketLogs.SummaryRun + 1);
+            var packet = version == 2 ? UdfLog.V2Event(0, 2, logId, 1, Time, 1) : UdfLog.V3Event(0, 6, logId, 1, Time, new[] { ((byte)1, (byte)0) }, 1);
+
+            Assert.Equal(error, Assert.Single(Assert.Single(Decode(version, packet)).Errors).ErrorType);
+        }
+
+        [Theory]
         [InlineData(1, 5)]
         [InlineData(1, 19)]
         [InlineData(2, 6)]

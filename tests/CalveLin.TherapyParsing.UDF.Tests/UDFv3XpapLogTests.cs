@@ -7,6 +7,7 @@ using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
+using CalveLin.TherapyDataContainers.PTD.Periodic;
 using CalveLin.TherapyDataContainers.PTD.Statistics.SessionSummary;
 using CalveLin.TherapyParsing.UDF.Decoders;
 using Xunit;
@@ -80,6 +81,19 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2, download.Sessions.Count);
             Assert.Contains(download.FindSession(1).EventLog, e => e is DurationBasedTherapyEvent);
             Assert.DoesNotContain(download.FindSession(2).EventLog, e => e is DurationBasedTherapyEvent);
+        }
+
+        [Fact]
+        public void WaveformPacketFillsTheSessionFlowAndPressureChannels()
+        {
+            // Two one-second records: two signed flow samples (channel code 0), one pressure sample (code 1).
+            var waveform = UdfLog.Periodic(3, Xpap, 6, (byte)SessionPacketLogs.UdfLogTypePeriodicWaveform, 1, UdfLog.Time(Start1.AddSeconds(120)), 2, 1, new (byte, int, byte)[] { (0, 2, 8), (1, 1, 8) }, 0, 0xFE, 5, 100, 3, 4, 101);
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(UdfLog.Log(Session(1, Start1), waveform));
+
+            Assert.Empty(download.InvalidPackets);
+            Assert.Equal(new[] { -2, 5, 3, 4 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.Flow).WaveLets.Values).Samples);
+            Assert.Equal(new[] { 100, 101 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.Pressure).WaveLets.Values).Samples);
         }
 
         /// <summary>

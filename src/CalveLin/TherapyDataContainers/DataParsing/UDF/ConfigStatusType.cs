@@ -14,7 +14,8 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF
 
         Fail = 1,
 
-        Unknown = 2,
+        // What the decoders set for a byte no other member names, so no byte value is its own.
+        Unknown = -1,
         UNKNOWN = Unknown,
     }
 }

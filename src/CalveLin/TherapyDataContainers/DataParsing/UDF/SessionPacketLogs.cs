@@ -25,7 +25,8 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF
         DetailedLog = 8,
         SummaryRun = 9,
 
-        Unknown = 10,
+        // What the decoders set for a byte no other member names, so no byte value is its own.
+        Unknown = -1,
         UNKNOWN = Unknown,
     }
 }

@@ -7,6 +7,7 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2
     {
         Success,
         Fail,
-        Unknown,
+        // What the decoders set for a byte no other member names, so no byte value is its own.
+        Unknown = -1,
     }
 }

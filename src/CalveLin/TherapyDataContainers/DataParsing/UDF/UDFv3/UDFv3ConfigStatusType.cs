@@ -7,6 +7,7 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3
     {
         Success,
         Fail,
-        UNKNOWN,
+        // What the decoders set for a byte no other member names, so no byte value is its own.
+        UNKNOWN = -1,
     }
 }
