@@ -21,8 +21,6 @@ namespace CalveLin.TherapyDataContainers.PTD
     /// </remarks>
     public class TherapySession
     {
-        private bool connectionOpen;
-
         public TherapySession(DateTime sessionStartTime)
         {
             this.SessionStartTime = sessionStartTime;
@@ -54,9 +52,9 @@ namespace CalveLin.TherapyDataContainers.PTD
 
         public DeviceSpecificTherapySessionData DeviceSpecificTherapySessionData { get; set; }
 
-        public TherapyDeviceSummary TherapyDeviceSummary { get; set; }
+        public TherapyDeviceSummary TherapyDeviceSummary { get; private set; }
 
-        public PressureHistogram PressureHistogram { get; set; }
+        public PressureHistogram PressureHistogram { get; private set; }
 
         public bool HasPeriodicData { get; set; }
 
@@ -143,7 +141,6 @@ namespace CalveLin.TherapyDataContainers.PTD
         public void StartConnection(DateTime connectionStart)
         {
             this.PatientConnections.Add(new PatientConnection(connectionStart));
-            this.connectionOpen = true;
         }
 
         /// <summary>
@@ -152,28 +149,16 @@ namespace CalveLin.TherapyDataContainers.PTD
         public void EndConnection(TimeSpan connectionDuration)
         {
             this.PatientConnections[this.PatientConnections.Count - 1].ConnectionDuration = connectionDuration;
-            this.connectionOpen = false;
         }
 
         /// <summary>
         /// The connection that contains the given absolute time, from its start up to but not
-        /// including its end, or null. A connection still open contains every time from its
-        /// start on.
+        /// including its end, or null.
         /// </summary>
         public PatientConnection FindConnection(DateTime time)
         {
-            for (int i = 0; i < this.PatientConnections.Count; i++)
-            {
-                PatientConnection connection = this.PatientConnections[i];
-                bool open = this.connectionOpen && i == this.PatientConnections.Count - 1;
-                if (time >= connection.ConnectionStart &&
-                    (open || time < connection.ConnectionStart + connection.ConnectionDuration))
-                {
-                    return connection;
-                }
-            }
-
-            return null;
+            return this.PatientConnections.Find(
+                c => time >= c.ConnectionStart && time < c.ConnectionStart + c.ConnectionDuration);
         }
 
         /// <summary>

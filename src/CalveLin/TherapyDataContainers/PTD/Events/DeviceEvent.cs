@@ -19,7 +19,7 @@ namespace CalveLin.TherapyDataContainers.PTD.Events
 
         public TimeSpan EventRelativeTime { get; set; }
 
-        public float Value { get; set; }
+        public float Value { get; private set; }
 
         /// <summary>
         /// How long the event lasted; zero for an event that marks a single moment.

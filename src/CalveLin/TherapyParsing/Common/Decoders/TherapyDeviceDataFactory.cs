@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalveLin.TherapyDataContainers;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
 using CalveLin.TherapyParsing.UDF;
