@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-
 using CalveLin.TherapyDataContainers.Base;
 using CalveLin.TherapyDataContainers.DataParsing.Common.Interfaces;
 using CalveLin.TherapyDataContainers.DataParsing.Interfaces;

@@ -5,6 +5,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
     using System.Globalization;
 
     using CalveLin.TherapyDataContainers;
+    using CalveLin.TherapyDataContainers.DataParsing;
     using CalveLin.TherapyDataContainers.DataParsing.Common;
     using CalveLin.TherapyDataContainers.DataParsing.UDF;
     using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Encore;
 using Encore.Utilities;
 
 using CalveLin.TherapyDataContainers.PTD;

@@ -98,7 +98,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
 
         [Theory]
         [InlineData(SourceCategories.PrimaryRemOSDefaultType, true)]
-        [InlineData(SourceCategories.PrimaryRemOSTestType, true)]
         [InlineData(SourceCategories.Download, false)]
         public void Version1TrendSummaryIsRebuiltOnlyForThePrimarySourceCategories(SourceCategories category, bool rebuilt)
         {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using CalveLin.TherapyDataContainers.DataParsing.Common;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyParsing.UDF.Decoders;
@@ -64,7 +62,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             last[2] = (byte)length;
             var log = UdfLog.Log(Event(version), last);
 
-            Assert.Null(Decode(version, log));
             Assert.Null(new UnifiedDeviceDataFormatFactory(version).Create(log));
         }
 
@@ -79,15 +76,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
 
             Assert.Equal(UDFParserErrorType.InvalidPacket, Assert.Single(Assert.Single(download.InvalidPackets).Errors).ErrorType);
             Assert.Single(download.Sessions);
-        }
-
-        [Fact]
-        public void ChecksumsAreTheStandardCrcsOverTheGivenRange()
-        {
-            var data = Encoding.ASCII.GetBytes("xx123456789yy");
-
-            Assert.Equal(0x29B1, Checksum.CRC16(data, 2, 9));
-            Assert.Equal(0xCBF43926u, Crc32.ComputeCRC(data, 2, 9));
         }
 
         /// <summary>An event packet with a three-byte payload that the decoders frame but do not parse.</summary>

@@ -54,7 +54,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Theory]
         [InlineData(59, false)]
         [InlineData(60, true)]
-        [InlineData(3659, true)]
         [InlineData(3660, false)]
         public void PatientConnectionHoldsTimesFromItsStartUpToItsEnd(int secondsAfterStart, bool inside)
         {

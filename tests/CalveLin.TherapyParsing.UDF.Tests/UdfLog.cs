@@ -18,7 +18,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
     {
         public const byte EventType = 1;
         public const byte PeriodicType = 2;
-        public const byte GetConfigRequestType = 3;
         public const byte GetConfigResponseType = 4;
         public const byte SetConfigRequestType = 5;
         public const byte SetConfigResponseType = 6;
@@ -112,12 +111,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var descriptors = channels.SelectMany(c => version == 3 ? Log(new[] { c.Type }, Be16(c.Samples), new[] { c.Bits }) : Log(new[] { c.Type }, Be16(c.Samples))).ToArray();
             var header = Log(new[] { logId }, Be32(sessionId), Be32(time), Be16(records), new[] { secondsPerRecord, (byte)channels.Length }, descriptors, new[] { compression });
             return Packet(version, PeriodicType, family, fcv, header, payload);
-        }
-
-        /// <summary>Get config request (versions 1 to 3): BCC at 6, payload (the parameter ID) from 7.</summary>
-        public static byte[] GetConfigRequest(byte version, byte family, byte fcv, params byte[] payload)
-        {
-            return Packet(version, GetConfigRequestType, family, fcv, new byte[0], payload);
         }
 
         /// <summary>Get config response (versions 1 to 3): status at 6, BCC at 7, payload from 8.</summary>

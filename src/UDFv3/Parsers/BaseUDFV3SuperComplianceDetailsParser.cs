@@ -9,6 +9,7 @@ using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
+using CalveLin.TherapyParsing.Common;
 
 namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers
 {

@@ -22,7 +22,10 @@ namespace CalveLin.TherapyDataContainers.Exception
 
         public UDFParserErrorType Reason { get; }
 
-        public string ErrorMessage => this.Message;
+        public string ErrorMessage
+        {
+            get { return this.Message; }
+        }
 
         public object OffendingValue { get; }
     }

@@ -7,8 +7,13 @@ namespace CalveLin.TherapyDataContainers.PerformanceCheck
     /// </summary>
     public class PerformanceCheckCodeRaw
     {
+        public PerformanceCheckCodeRaw()
+        {
+            this.Data = new List<byte>();
+        }
+
         public byte CodeNumber { get; set; }
 
-        public List<byte> Data { get; set; } = new List<byte>();
+        public List<byte> Data { get; set; }
     }
 }

@@ -7,8 +7,13 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
     /// </summary>
     public class DataRecord
     {
+        public DataRecord()
+        {
+            this.Arguments = new Dictionary<string, List<byte>>();
+        }
+
         public uint FormatID { get; set; }
 
-        public Dictionary<string, List<byte>> Arguments { get; set; } = new Dictionary<string, List<byte>>();
+        public Dictionary<string, List<byte>> Arguments { get; set; }
     }
 }

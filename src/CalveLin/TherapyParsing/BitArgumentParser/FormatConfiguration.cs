@@ -10,11 +10,16 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
     /// </summary>
     public class FormatConfiguration
     {
+        public FormatConfiguration()
+        {
+            this.Formats = new List<Format>();
+        }
+
         /// <summary>
         /// The formats, one per format ID.
         /// </summary>
         [XmlElement("Format")]
-        public List<Format> Formats { get; set; } = new List<Format>();
+        public List<Format> Formats { get; set; }
 
         /// <summary>
         /// Gets the format with the given format ID, or null when the file has none.
@@ -89,7 +94,12 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
         /// </summary>
         public class ParsePacketResult
         {
-            public List<DataRecord> DataRecords { get; set; } = new List<DataRecord>();
+            public ParsePacketResult()
+            {
+                this.DataRecords = new List<DataRecord>();
+            }
+
+            public List<DataRecord> DataRecords { get; set; }
         }
 
         /// <summary>
@@ -97,11 +107,16 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
         /// </summary>
         public class Format
         {
+            public Format()
+            {
+                this.Arguments = new List<Argument>();
+            }
+
             [XmlAttribute]
             public uint ID { get; set; }
 
             [XmlElement("Argument")]
-            public List<Argument> Arguments { get; set; } = new List<Argument>();
+            public List<Argument> Arguments { get; set; }
 
             /// <summary>
             /// The number of whole bytes the sized arguments fill.
@@ -185,6 +200,11 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
         /// </summary>
         public class Argument
         {
+            public Argument()
+            {
+                this.IndicatorBit = -1;
+            }
+
             [XmlAttribute]
             public string Name { get; set; }
 
@@ -199,7 +219,7 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
             /// reserved indicator; -1 when it has none.
             /// </summary>
             [XmlAttribute]
-            public int IndicatorBit { get; set; } = -1;
+            public int IndicatorBit { get; set; }
         }
     }
 }

@@ -3,6 +3,7 @@ using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv3;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFvN;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
+using CalveLin.TherapyParsing.Common;
 using CalveLin.TherapyParsing.UDF.Decoders.UDFvN;
 
 namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.SensorFamily

@@ -13,7 +13,10 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
         }
 
         /// <summary>The byte the cursor is on.</summary>
-        public byte CurrentByte => this.enumerator.Current;
+        public byte CurrentByte
+        {
+            get { return this.enumerator.Current; }
+        }
 
         /// <summary>Moves to the next byte; false when there is none.</summary>
         public bool MoveNext()

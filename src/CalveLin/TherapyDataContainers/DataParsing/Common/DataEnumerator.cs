@@ -28,13 +28,22 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
         }
 
         /// <summary>The byte the cursor is on.</summary>
-        public byte CurrentByte => this.data[this.position];
+        public byte CurrentByte
+        {
+            get { return this.data[this.position]; }
+        }
 
         /// <summary>The index in the underlying list of the byte the cursor is on.</summary>
-        public int CurrentPosition => this.position;
+        public int CurrentPosition
+        {
+            get { return this.position; }
+        }
 
         /// <summary>The byte the peek position is on.</summary>
-        public byte PeekCurrent => this.data[this.peekPosition];
+        public byte PeekCurrent
+        {
+            get { return this.data[this.peekPosition]; }
+        }
 
         /// <summary>Moves to the next byte; false, without moving, when the range is used up.</summary>
         public bool MoveNext()

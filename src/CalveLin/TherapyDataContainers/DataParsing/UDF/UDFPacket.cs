@@ -162,11 +162,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.UDF
         /// </summary>
         public int CompareTo(UDFPacket other)
         {
-            if (other == null)
-            {
-                return 1;
-            }
-
             var result = this.PacketType.CompareTo(other.PacketType);
             if (result == 0)
             {
