@@ -69,7 +69,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
 
                 case OmnilabComplianceEventCodes.SeverePartialClear:
                     session.AddEvent(new TherapyEvent(TherapyEventType.SuspectedPartialClearAirway, timeSinceSessionStart));
-                    summaryBuilder.ClearAirwayApneaCount += 1;
+                    summaryBuilder.ClearAirwayHypopneaCount += 1;
                     break;
 
                 case OmnilabComplianceEventCodes.SeveralApneaObstruction:
@@ -79,7 +79,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
 
                 case OmnilabComplianceEventCodes.SeveralApneaClear:
                     session.AddEvent(new TherapyEvent(TherapyEventType.SuspectedClearAirway, timeSinceSessionStart));
-                    summaryBuilder.ClearAirwayHypopneaCount += 1;
+                    summaryBuilder.ClearAirwayApneaCount += 1;
                     break;
 
                 case OmnilabComplianceEventCodes.LargeLeak:

@@ -214,12 +214,28 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
           case OmnilabComplianceEventCodes.obstructiveApneaEvent:
           case OmnilabComplianceEventCodes.expiratoryPause:
           case OmnilabComplianceEventCodes.largeLeak:
+          case OmnilabComplianceEventCodes.NasalMouthMask:
+          case OmnilabComplianceEventCodes.FullFace:
+          case OmnilabComplianceEventCodes.NasalPillows:
+          case OmnilabComplianceEventCodes.Nasal:
+          case OmnilabComplianceEventCodes.FlowTriggerSensitivity:
+          case OmnilabComplianceEventCodes.SeverePartialObstruction:
+          case OmnilabComplianceEventCodes.SeverePartialClear:
+          case OmnilabComplianceEventCodes.SeveralApneaObstruction:
+          case OmnilabComplianceEventCodes.SeveralApneaClear:
+          case OmnilabComplianceEventCodes.LargeLeak:
+          case OmnilabComplianceEventCodes.PeriodicBreathing:
+          case OmnilabComplianceEventCodes.SevereSnore:
+          case OmnilabComplianceEventCodes.Rera:
             eventToCreate = ParseTherapyEvent(currentEventCode, sessionToAdd, eventEnumerator, summaryBuilder, timeSinceSessionStart);
             break;
 
           case OmnilabComplianceEventCodes.highRespiratoryRateAlarm:
           case OmnilabComplianceEventCodes.lowMinuteVentAlarm:
           case OmnilabComplianceEventCodes.mdiChange:
+          case OmnilabComplianceEventCodes.FlowLimitation:
+          case OmnilabComplianceEventCodes.TidalVolume:
+          case OmnilabComplianceEventCodes.NeuralInspirationCount:
             eventToCreate = ParseTherapyEventWithoutDuration(currentEventCode, sessionToAdd, eventEnumerator, summaryBuilder,
                                                              timeSinceSessionStart);
             break;
@@ -228,8 +244,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
             eventToCreate = ParseHumidificationChange(sessionToAdd, eventEnumerator, summaryBuilder, timeSinceSessionStart);
             break;
 
-          // The codes here that the switch has no case for end up in this branch, as does the
-          // invalid code.
+          // HumidificationSettinsgChanged, which no method acts on, ends up in this branch, as
+          // does the invalid code.
           default:
             throw new UdfException("Unknown SuperCompliance Event", UDFParserErrorType.unknownCompilanceEventType,
                                     currentEventCode);

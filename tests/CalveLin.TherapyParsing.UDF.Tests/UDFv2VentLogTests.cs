@@ -100,7 +100,16 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal("10", session.Prescription["CPAPPressure"]);
             Assert.Equal(10f, session.EventLog.OfType<SettingsChangeEvent>().Single(e => e.Type == SettingsChangeEventType.Cpap).Value);
             Assert.Equal(2, session.EventLog.OfType<PressurePointEvent>().Count(e => e.Type == PressurePointEventType.AverageCPAP));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.SuspectedAirwayObstruction && e.EventRelativeTime == TimeSpan.FromSeconds(600));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.SuspectedClearAirway && e.EventRelativeTime == TimeSpan.FromSeconds(1200));
+            Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.SnoreIndex && e.EventRelativeTime == TimeSpan.FromSeconds(2400));
+            Assert.Equal(TimeSpan.FromSeconds(90), session.EventLog.OfType<DurationBasedTherapyEvent>().Single(e => e.Type == DurationBasedTherapyEventType.Leak).Duration);
             var summary = Assert.IsType<OmnilabSummary>(session.TherapyDeviceSummary);
+            // One event of each kind in one connected hour.
+            Assert.Equal(1f, summary.GetStatistic(MMAPTypes.ObstructiveApneaIndex), 3);
+            Assert.Equal(1f, summary.GetStatistic(MMAPTypes.CentralApneaIndex), 3);
+            Assert.Equal(1f, summary.GetStatistic(MMAPTypes.SnoreIndex), 3);
+            Assert.Equal(TimeSpan.FromSeconds(90), summary.GetStatistic(TimeAtTypes.LargeLeakTimeAt));
             Assert.Equal(10f, summary.GetStatistic(MMAPTypes.CpapAvg), 3);
             Assert.Equal(25f, summary.GetStatistic(MMAPTypes.TotalLeakAvg), 3);
             Assert.Equal(5f, summary.GetStatistic(MMAPTypes.UnintentionalLeakAvg), 3);
@@ -123,14 +132,31 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2u, Assert.Single(download.Sessions).SessionID);
         }
 
+        [Fact]
+        public void OmnilabEventCodeThatNoMemberNamesIsThatPacketsErrorWhileTheOtherSessionDecodes()
+        {
+            var log = UdfLog.Log(Session(5, 1, Start1, 1000, 41), Session(5, 2, Start2, 1000));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(log);
+
+            var bad = Assert.Single(download.InvalidPackets);
+            Assert.Equal(1u, ((UDFSessionPacket)bad).SessionID);
+            Assert.Equal(UDFParserErrorType.unknownCompilanceEventType, Assert.Single(bad.Errors).ErrorType);
+            Assert.Equal(2u, Assert.Single(download.Sessions).SessionID);
+        }
+
 
         private static byte[] T3(int seconds)
         {
             return new[] { (byte)(seconds >> 16), (byte)(seconds >> 8), (byte)seconds };
         }
 
-        /// <summary>A CPAP super compliance packet: the pressure is in tenths (Yoda) or hundredths of cmH2O.</summary>
-        private static byte[] Session(byte fcv, uint id, DateTime start, int cpap)
+        /// <summary>
+        /// A CPAP super compliance packet: the pressure is in tenths (Yoda) or hundredths of cmH2O.
+        /// Omnilab's also holds an obstructive and a central apnea, a 90 s large leak and, under
+        /// snoreCode, a severe snore.
+        /// </summary>
+        private static byte[] Session(byte fcv, uint id, DateTime start, int cpap, byte snoreCode = (byte)OmnilabComplianceEventCodes.SevereSnore)
         {
             byte[] payload;
             if (fcv == 3)
@@ -163,6 +189,10 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                     new byte[] { (byte)OmnilabComplianceEventCodes.sessionBegin, (byte)OmnilabTherapyModeCodes.CPAP, 0, 0, 0, (byte)OmnilabModeAttributeCodes.PrimeMode }, UdfLog.Be16(cpap), new byte[16],
                     new byte[3], humidification, new byte[] { 0, 20, 0, 0, 0, 0, 0, 0, 0, 15 },
                     new[] { (byte)OmnilabComplianceEventCodes.patientConnect }, T3(60),
+                    new[] { (byte)OmnilabComplianceEventCodes.SeveralApneaObstruction }, T3(600), UdfLog.Be32(10),
+                    new[] { (byte)OmnilabComplianceEventCodes.SeveralApneaClear }, T3(1200), UdfLog.Be32(10),
+                    new[] { (byte)OmnilabComplianceEventCodes.LargeLeak }, T3(1800), UdfLog.Be32(90),
+                    new[] { snoreCode }, T3(2400), UdfLog.Be32(0),
                     new[] { (byte)OmnilabComplianceEventCodes.patientDisconnect }, T3(3660), new byte[14],
                     new[] { (byte)OmnilabComplianceEventCodes.sessionEnd }, T3(3720));
             }
