@@ -34,7 +34,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var log = UdfLog.Log(
                 Session(1, Start1),
                 Details(1, Start1),
-                Session(2, Start2),
+                Session(2, Start2, 1, 60, 140, 120, 95),
                 Details(2, Start2),
                 DiagnosticLog(SessionPacketLogs.UdfLogTypeErrors, 0x0123, Start1.AddMinutes(30), 0xAB, 0xCD),
                 DiagnosticLog(SessionPacketLogs.UdfLogTypeDevice, 0x0042, Start2),
@@ -65,7 +65,23 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(4f, summary.GetStatistic(MMAPTypes.AHIObstructedAirwayApnea), 3);
             Assert.Equal(30f, summary.GetStatistic(MMAPTypes.Average2), 3);
             Assert.Equal(3f, summary.GetStatistic(MMAPTypes.AverageHumidificationHeatedTubeSetting), 3);
-            Assert.Contains(ptd.Sessions.Single(s => s.SessionID == 2).EventLog.OfType<DurationBasedTherapyEvent>(), e => e.Type == DurationBasedTherapyEventType.ClearAirway);
+            var auto = ptd.Sessions.Single(s => s.SessionID == 2);
+            Assert.Equal(TherapyModes.AutoCPAP, auto.TherapyMode);
+            Assert.Contains(auto.EventLog.OfType<DurationBasedTherapyEvent>(), e => e.Type == DurationBasedTherapyEventType.ClearAirway);
+            var autoSummary = Assert.IsType<NirvanaSeriesSummary>(auto.TherapyDeviceSummary);
+            Assert.Equal(12f, autoSummary.GetStatistic(MMAPTypes.Ninetieth), 3);
+            Assert.Equal(9.5f, autoSummary.GetStatistic(MMAPTypes.Average), 3);
+        }
+
+        [Fact]
+        public void AutoCpapSessionWithoutPressureStatisticsAfterItsLastDisconnectIsInvalidWhileTheOtherDecodes()
+        {
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(UdfLog.Log(Session(1, Start1), Session(2, Start2, 1)));
+
+            var error = Assert.Single(Assert.Single(download.InvalidPackets).Errors);
+            Assert.Equal(UDFParserErrorType.MalformedCompliancePacket, error.ErrorType);
+            Assert.Contains("Connection Statistics Error", error.Message);
+            Assert.Equal(1u, Assert.Single(download.Sessions).SessionID);
         }
 
         [Fact]
@@ -97,20 +113,23 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         }
 
         /// <summary>
-        /// Super compliance packet: begin (normal power on); prescription CPAP, no variant, 10
-        /// cmH2O; connect at 60 s (heated tube 3, humidity 2); disconnect at 3660 s; non-pressure
-        /// statistics (4 obstructive apneas, 2 hypopneas, leak 90% 40 / average 30 / max 50); end
-        /// at 3720 s (manual termination, 22 C, 45% humidity).
+        /// Super compliance packet: begin (normal power on); prescription in the given mode (0
+        /// CPAP, 1 auto CPAP), no variant, 10 cmH2O; connect at 60 s (heated tube 3, humidity 2);
+        /// disconnect at 3660 s; the auto CPAP pressure statistics when given (minimum, maximum,
+        /// 90% and average pressure in 0.1 cmH2O); non-pressure statistics (4 obstructive apneas,
+        /// 2 hypopneas, leak 90% 40 / average 30 / max 50); end at 3720 s (manual termination,
+        /// 22 C, 45% humidity).
         /// </summary>
-        internal static byte[] Session(uint id, DateTime start)
+        internal static byte[] Session(uint id, DateTime start, byte mode = 0, params byte[] autoCpapStatistics)
         {
-            var prescription = new byte[] { 0, 1, 0, 1, 1, 0, 10, 1, 100 };
+            var prescription = new byte[] { 0, 1, mode, 1, 1, 0, 10, 1, 100 };
             var statistics = UdfLog.Log(UdfLog.Be16(0), UdfLog.Be16(4), new byte[12], UdfLog.Be16(2), new byte[6], new byte[] { 40, 30, 50 });
-            var dictionary = new (byte, byte)[] { ((byte)STE.SessionBegin, 1), ((byte)STE.Prescription, (byte)prescription.Length), ((byte)STE.SessionEnd, 9), ((byte)STE.PatientConnect, 4), ((byte)STE.PatientDisconnect, 2), ((byte)STE.ConnectionStatisticsNonPressures, (byte)statistics.Length) };
+            var dictionary = new (byte, byte)[] { ((byte)STE.SessionBegin, 1), ((byte)STE.Prescription, (byte)prescription.Length), ((byte)STE.SessionEnd, 9), ((byte)STE.PatientConnect, 4), ((byte)STE.PatientDisconnect, 2), ((byte)STE.ConnectionStatisticsNonPressures, (byte)statistics.Length), ((byte)STE.ConnectionStatisticsAutoCpap, 4) };
             var payload = UdfLog.Log(
                 new byte[] { (byte)STE.SessionBegin, 0, (byte)STE.Prescription }, prescription,
                 new[] { (byte)STE.PatientConnect }, UdfLog.Be16(60), new byte[] { 0x40, 0x68 },
                 new[] { (byte)STE.PatientDisconnect }, UdfLog.Be16(3600),
+                autoCpapStatistics.Length == 0 ? autoCpapStatistics : UdfLog.Log(new[] { (byte)STE.ConnectionStatisticsAutoCpap }, autoCpapStatistics),
                 new[] { (byte)STE.ConnectionStatisticsNonPressures }, statistics,
                 new[] { (byte)STE.SessionEnd }, UdfLog.Be16(60), new byte[] { 6, 22, 1, 45, 3, 0, 0 });
             return UdfLog.V3Event(Xpap, 6, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, id, UdfLog.Time(start), dictionary, payload);

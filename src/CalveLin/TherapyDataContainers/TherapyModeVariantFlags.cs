@@ -14,7 +14,7 @@ namespace CalveLin.TherapyDataContainers
         BiLevelService = 0x002,
         FlexPackMemory = 0x004,
         RemStart = 0x008,
-        Standard = 0x010,
+        Standard = NotSet,
         SmartRamp = 0x020,
         GPAP = 0x040,
         EZAutoStart = 0x080,
