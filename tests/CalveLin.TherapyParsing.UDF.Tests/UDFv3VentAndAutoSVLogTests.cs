@@ -75,7 +75,12 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Fact]
         public void AutoSVLogDecodesSessionsWithDetailsSettingsSummariesAndDiagnostics()
         {
-            var log = UdfLog.Log(AutoSVSession(1, Start1, 0), AutoSVDetails(1, Start1), AutoSVSession(2, Start2, 0), AutoSVDetails(2, Start2), DiagnosticLogs(AutoSV, 3));
+            var log = UdfLog.Log(
+                AutoSVSession(1, Start1, 0, AutoSVConnection(3600, 48)),
+                AutoSVDetails(1, Start1),
+                AutoSVSession(2, Start2, 0, AutoSVConnection(1200, 64), AutoSVConnection(3600, 48)),
+                AutoSVDetails(2, Start2),
+                DiagnosticLogs(AutoSV, 3));
             var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
@@ -100,6 +105,9 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(3f, summary.GetStatistic(MMAPTypes.Therapy_ComfortSetting), 3);
             Assert.Equal(4f, summary.GetStatistic(MMAPTypes.Therapy_Index_OA), 3);
             Assert.Contains(ptd.Sessions.Single(s => s.SessionID == 2).EventLog.OfType<TherapyEvent>(), e => e.Type == TherapyEventType.ExcessiveSnore);
+            var twoConnections = Assert.IsType<DreamstationAutoSVSeriesSummary>(ptd.Sessions.Single(s => s.SessionID == 2).TherapyDeviceSummary);
+            // Average EPAP weighted by connection time: (8 x 1200 s + 6 x 3600 s) / 4800 s.
+            Assert.Equal(6.5f, twoConnections.GetStatistic(MMAPTypes.Therapy_Pressure_Avg_AvEPAPP), 3);
             Assert.Equal(3f, summary.GetStatistic(MMAPTypes.Settings_Humidifier_HeatedTubeSetting_Avg), 3);
             Assert.Equal(TimeSpan.FromSeconds(3600), summary.GetStatistic(TimeAtTypes.Usage_HumidifierHeatedTubeTotalTime));
         }
@@ -111,7 +119,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         {
             var log = family == Vent
                 ? UdfLog.Log(VentSession(1, Start1, CpapPrescription(9), 6, 80), VentSession(2, Start2, CpapPrescription(0), 6, 80), VentDetails(2, Start2))
-                : UdfLog.Log(AutoSVSession(1, Start1, 9), AutoSVSession(2, Start2, 0), AutoSVDetails(2, Start2));
+                : UdfLog.Log(AutoSVSession(1, Start1, 9, AutoSVConnection(3600, 48)), AutoSVSession(2, Start2, 0, AutoSVConnection(3600, 48)), AutoSVDetails(2, Start2));
 
             var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(log);
 
@@ -123,6 +131,21 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var session = Assert.Single(download.Sessions.Cast<TherapySession>());
             Assert.Equal(2u, session.SessionID);
             Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.EventRelativeTime == TimeSpan.FromSeconds(590));
+        }
+
+        [Fact]
+        public void AutoSVStatisticsBeforeTheDisconnectAreThatPacketsErrorWhileTheRestDecode()
+        {
+            // The statistics straight after the connect (its first 5 bytes), before the disconnect (the next 3).
+            var connection = AutoSVConnection(3600, 48);
+            var log = UdfLog.Log(AutoSVSession(1, Start1, 0, UdfLog.Log(connection[..5], connection[8..], connection[5..8])), AutoSVSession(2, Start2, 0, connection), AutoSVDetails(2, Start2));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(log);
+
+            var refused = Assert.Single(download.InvalidPackets);
+            Assert.Equal(1u, ((UDFSessionPacket)refused).SessionID);
+            Assert.Equal(UDFParserErrorType.UnknownMalformedPacketCondition, Assert.Single(refused.Errors).ErrorType);
+            Assert.Equal(2u, Assert.Single(download.Sessions.Cast<TherapySession>()).SessionID);
         }
 
         /// <summary>CPAP 10 (mode attribute C-Flex+, no automated airway management), ramp 15 min.</summary>
@@ -170,20 +193,28 @@ namespace CalveLin.TherapyParsing.UDF.Tests
 
         /// <summary>
         /// AutoSV session: Opti-Start, max pressure 15, EPAP 5 to 10, PS 3 to 8, automatic backup
-        /// rate, Soft Phase 3, apnea alarm 20 s, disconnect alarm 60 s; one connection of an hour
-        /// with its pressure statistics and 4 obstructed airway apneas.
+        /// rate, Soft Phase 3, apnea alarm 20 s, disconnect alarm 60 s; then the given connections.
         /// </summary>
-        private static byte[] AutoSVSession(uint id, DateTime start, byte mode)
+        private static byte[] AutoSVSession(uint id, DateTime start, byte mode, params byte[][] connections)
         {
             var prescription = new byte[] { 0, 1, mode, 1, 1, 1, 2, 5, 120, 40, 80, 24, 64, 3, 3, 0, 0, 0, 46, 2, 0x20, 3 };
             var alarms = new byte[] { 0, 1, 2, 1, 1, 0, 2, 1, 2 };
-            var nonPressure = UdfLog.Log(new byte[2], UdfLog.Be16(4), new byte[16], new byte[] { 40, 25, 60, 0, 0, 15, 45, 80, 7, 5 });
             var payload = UdfLog.Log(
-                new byte[] { 0, 0x01 }, new byte[] { 1 }, prescription, new byte[] { 2 }, alarms,
-                new byte[] { 4 }, Connect, new byte[] { 8, 56, 48, 40, 32 }, new byte[] { 9 }, nonPressure, new byte[] { 5 }, UdfLog.Be16(3600),
+                new byte[] { 0, 0x01 }, new byte[] { 1 }, prescription, new byte[] { 2 }, alarms, UdfLog.Log(connections),
                 new byte[] { 3 }, UdfLog.Be16(60), new byte[] { 1, 22, 1, 45, 3, 0, 0 });
-            var dictionary = new (byte, byte)[] { (0, 1), (1, (byte)prescription.Length), (2, (byte)alarms.Length), (3, 9), (4, 4), (5, 2), (8, 4), (9, (byte)nonPressure.Length) };
+            var dictionary = new (byte, byte)[] { (0, 1), (1, (byte)prescription.Length), (2, (byte)alarms.Length), (3, 9), (4, 4), (5, 2), (8, 4), (9, 30) };
             return UdfLog.V3Event(AutoSV, 3, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, id, UdfLog.Time(start), dictionary, payload);
+        }
+
+        /// <summary>
+        /// AutoSV connection: connect 60 s after the event before, disconnect the given seconds
+        /// later, then its pressure statistics (90% EPAP 7, average EPAP in eighths given raw, 90%
+        /// PS 5, average PS 4) and non-pressure statistics (4 obstructed airway apneas, leak 25).
+        /// </summary>
+        private static byte[] AutoSVConnection(int seconds, byte averageEpap)
+        {
+            var nonPressure = UdfLog.Log(new byte[2], UdfLog.Be16(4), new byte[16], new byte[] { 40, 25, 60, 0, 0, 15, 45, 80, 7, 5 });
+            return UdfLog.Log(new byte[] { 4 }, Connect, new byte[] { 5 }, UdfLog.Be16(seconds), new byte[] { 8, 56, averageEpap, 40, 32, 9 }, nonPressure);
         }
 
         /// <summary>An obstructed airway apnea logged at 600 s that began 10 s before, an excessive snore at 650 s.</summary>

@@ -178,8 +178,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.AutoSV
                         rawEvent = ParseHumidificationChange(session, eventEnumerator, builder, true, out bytesRead, eventSize);
                         break;
                     case AutoSVFC3SuperComplianceEventCodes.SuperPressureConnectStatistics:
-                        // Pressure statistics must immediately follow a PatientConnect.
-                        if (lastEvent != AutoSVFC3SuperComplianceEventCodes.PatientConnect)
+                        // Pressure statistics must immediately follow a PatientDisconnect.
+                        if (lastEvent != AutoSVFC3SuperComplianceEventCodes.PatientDisconnect)
                         {
                             throw new UdfException("Malformed Super Compliance Packet", UDFParserErrorType.UnknownMalformedPacketCondition);
                         }
@@ -189,8 +189,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.AutoSV
                         break;
                     case AutoSVFC3SuperComplianceEventCodes.SuperNonPressureConnectStatistics:
                         // Non-pressure statistics must immediately follow the pressure statistics.
-                        // Together with the check above, this forms the fixed sequence connect,
-                        // pressure, non-pressure.
+                        // Together with the check above, this forms the fixed sequence
+                        // disconnect, pressure, non-pressure.
                         if (lastEvent != AutoSVFC3SuperComplianceEventCodes.SuperPressureConnectStatistics)
                         {
                             throw new UdfException("Malformed Super Compliance Packet", UDFParserErrorType.UnknownMalformedPacketCondition);
