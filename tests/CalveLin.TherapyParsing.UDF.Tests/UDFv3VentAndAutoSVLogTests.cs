@@ -37,12 +37,13 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 VentDetails(1, Start1),
                 VentSession(2, Start2, BiLevelPrescription(), 7, 48, 56, 8, 96, 104),
                 VentDetails(2, Start2),
+                VentSession(3, Start2.AddDays(1), AvapsPrescription(), 7, 48, 56, 8, 96, 104),
                 DiagnosticLogs(Vent, 6));
             var (download, ptd) = UdfLog.Decode(log);
 
             Assert.Empty(download.InvalidPackets);
             AssertDiagnostics(download);
-            Assert.Equal(2, ptd.Sessions.Count);
+            Assert.Equal(3, ptd.Sessions.Count);
             var session = ptd.Sessions.Single(s => s.SessionID == 1);
             Assert.Equal(TherapyModes.CPAP, session.TherapyMode);
             Assert.Equal(SessionStartConditions.DeviceDetect, session.StartCondition);
@@ -70,6 +71,9 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             var biLevelSummary = Assert.IsType<DreamstationVentSeriesSummary>(biLevel.TherapyDeviceSummary);
             Assert.Equal(6f, biLevelSummary.GetStatistic(MMAPTypes.AverageEmap), 3);
             Assert.Equal(12f, biLevelSummary.GetStatistic(MMAPTypes.AverageIpap), 3);
+            var avaps = ptd.Sessions.Single(s => s.SessionID == 3);
+            Assert.Equal(TherapyModes.AVAPS, avaps.TherapyMode);
+            Assert.Equal("500", avaps.Prescription["TargetTidalVolume"]);
         }
 
         [Fact]
@@ -133,18 +137,23 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Contains(session.EventLog.OfType<TherapyEvent>(), e => e.EventRelativeTime == TimeSpan.FromSeconds(590));
         }
 
-        [Fact]
-        public void AutoSVStatisticsBeforeTheDisconnectAreThatPacketsErrorWhileTheRestDecode()
+        [Theory]
+        [InlineData(Vent, UDFParserErrorType.MalformedPrescriptionSettingsOrder)]
+        [InlineData(AutoSV, UDFParserErrorType.UnknownMalformedPacketCondition)]
+        public void MalformedSuperCompliancePacketIsThatPacketsErrorWhileTheRestDecode(byte family, UDFParserErrorType expected)
         {
-            // The statistics straight after the connect (its first 5 bytes), before the disconnect (the next 3).
+            // Ventilator: an AVAPS prescription without its target tidal volume (the last 3 bytes).
+            // AutoSV: the statistics straight after the connect (its first 5 bytes), before the disconnect (the next 3).
             var connection = AutoSVConnection(3600, 48);
-            var log = UdfLog.Log(AutoSVSession(1, Start1, 0, UdfLog.Log(connection[..5], connection[8..], connection[5..8])), AutoSVSession(2, Start2, 0, connection), AutoSVDetails(2, Start2));
+            var log = family == Vent
+                ? UdfLog.Log(VentSession(1, Start1, AvapsPrescription()[..^3], 7, 48, 56, 8, 96, 104), VentSession(2, Start2, CpapPrescription(0), 6, 80), VentDetails(2, Start2))
+                : UdfLog.Log(AutoSVSession(1, Start1, 0, UdfLog.Log(connection[..5], connection[8..], connection[5..8])), AutoSVSession(2, Start2, 0, connection), AutoSVDetails(2, Start2));
 
             var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(log);
 
             var refused = Assert.Single(download.InvalidPackets);
             Assert.Equal(1u, ((UDFSessionPacket)refused).SessionID);
-            Assert.Equal(UDFParserErrorType.UnknownMalformedPacketCondition, Assert.Single(refused.Errors).ErrorType);
+            Assert.Equal(expected, Assert.Single(refused.Errors).ErrorType);
             Assert.Equal(2u, Assert.Single(download.Sessions.Cast<TherapySession>()).SessionID);
         }
 
@@ -158,6 +167,12 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         private static byte[] BiLevelPrescription()
         {
             return new byte[] { 0, 1, 1, 1, 1, (byte)VentFC6ComfortTypeCodes.None, 2, 1, 0, 4, 1, 48, 7, 1, 96, 15, 3, 0, 0, 0 };
+        }
+
+        /// <summary>AVAPS (code 4) with comfort type AVAPS: EPAP 6, IPAP 10 to 20, target tidal volume 500.</summary>
+        private static byte[] AvapsPrescription()
+        {
+            return new byte[] { 0, 1, 4, 1, 1, (byte)VentFC6ComfortTypeCodes.AVAPS, 2, 1, 0, 4, 1, 48, 8, 1, 80, 9, 1, 160, 14, 1, 50 };
         }
 
         /// <summary>

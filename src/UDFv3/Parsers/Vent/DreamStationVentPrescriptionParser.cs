@@ -648,8 +648,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 }
             }
 
-            //Validation S mode with no Function
-            else if (therapyMode == "S" && (comfortLevel == "None" || comfortLevel == "Flex") && aam == "Disable")
+            //Validation AVAPS mode with no Function
+            else if (therapyMode == "AVAPS" && (comfortLevel == "None" || comfortLevel == "Flex") && aam == "Disable")
             {
                 if (!rawEvent.Data.ContainsKey("EPAP") || !rawEvent.Data.ContainsKey("IPAP"))
                 {
@@ -657,8 +657,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 }
             }
 
-            //Validation S mode with AVAPS
-            else if (therapyMode == "S" && comfortLevel == "AVAPS" && aam == "Disable")
+            //Validation AVAPS mode with AVAPS
+            else if (therapyMode == "AVAPS" && comfortLevel == "AVAPS" && aam == "Disable")
             {
                 if (!rawEvent.Data.ContainsKey("EPAP") || !rawEvent.Data.ContainsKey("IPAPMin") || !rawEvent.Data.ContainsKey("IPAPMax")
                     || !rawEvent.Data.ContainsKey("TargetTidalVolume"))
@@ -667,8 +667,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 }
             }
 
-            //Validation S mode with AAM Rx
-            else if (therapyMode == "S" && (comfortLevel == "None" || comfortLevel == "Flex") && aam == "Enable")
+            //Validation AVAPS mode with AAM Rx
+            else if (therapyMode == "AVAPS" && (comfortLevel == "None" || comfortLevel == "Flex") && aam == "Enable")
             {
                 if (!rawEvent.Data.ContainsKey("EPAPMin") || !rawEvent.Data.ContainsKey("EPAPMax") || !rawEvent.Data.ContainsKey("PS"))
                 {
@@ -676,8 +676,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 }
             }
 
-            //Validation S mode with AVAPS and AAM
-            else if (therapyMode == "S" && comfortLevel == "AVAPS" && aam == "Enable")
+            //Validation AVAPS mode with AVAPS and AAM
+            else if (therapyMode == "AVAPS" && comfortLevel == "AVAPS" && aam == "Enable")
             {
                 if (!rawEvent.Data.ContainsKey("EPAPMin") || !rawEvent.Data.ContainsKey("EPAPMax") || !rawEvent.Data.ContainsKey("PSMin") || !rawEvent.Data.ContainsKey("PSMax")
                     || !rawEvent.Data.ContainsKey("MaximumPressure") || !rawEvent.Data.ContainsKey("TargetTidalVolume"))
