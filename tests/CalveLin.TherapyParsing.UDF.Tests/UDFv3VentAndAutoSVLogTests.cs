@@ -15,8 +15,9 @@ namespace CalveLin.TherapyParsing.UDF.Tests
 {
     /// <summary>
     /// Version 3 ventilator (FCV 6) and AutoSV (FCV 3) logs. Each session is a super compliance
-    /// packet (begin, prescription, alarms, connect at 60 s with a heated tube, an hour of
-    /// therapy with its statistics, end 60 s later) and a details packet; each log also carries
+    /// packet (begin, prescription, alarms, connections, each connect 60 s after the event before
+    /// it with a heated tube and each disconnect followed by its statistics, end 60 s later) and a
+    /// details packet; each log also carries
     /// an error log and a device log.
     /// </summary>
     public class UDFv3VentAndAutoSVLogTests
