@@ -17,7 +17,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
         private static readonly HashSet<TherapyModes> CpapModes = new HashSet<TherapyModes>
         {
             TherapyModes.CPAP,
-            TherapyModes.Cpap,
             TherapyModes.CpapLeakComp,
             TherapyModes.CpapWithFlex,
             TherapyModes.CpapLeakcompWithFlex,
@@ -45,7 +44,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
             TherapyModes.CPAP_AUTO,
             TherapyModes.CPAP_AUTO_FOR_HER,
             TherapyModes.CPAP_AUTO_NON_USER,
-            TherapyModes.AutoAdjustCPAP,
             TherapyModes.AutoAdjustCPAPWithFlex,
             TherapyModes.AutoAdjustCppapWithCmode,
             TherapyModes.AdaptPAP,
@@ -55,7 +53,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
             TherapyModes.Auto,
             TherapyModes.AutoCpapPlusFlex,
             TherapyModes.AutoCpapPlusAflex,
-            TherapyModes.AutoCPAP,
             TherapyModes.AutoCpap,
             TherapyModes.AutoPAP,
             TherapyModes.AutoSoftTrac,
@@ -89,7 +86,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
         private static readonly HashSet<TherapyModes> BiLevelModes = new HashSet<TherapyModes>
         {
             TherapyModes.Bilevel,
-            TherapyModes.BiLevel,
             TherapyModes.BiLevelPlusFlex,
             TherapyModes.BiLevelPlusCflex,
             TherapyModes.BilevelWspo2,
@@ -110,7 +106,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
             TherapyModes.AutoBiLevelPlusFlex,
             TherapyModes.AutoBiLevelPlusCflex,
             TherapyModes.AutoBilevel,
-            TherapyModes.AutoBiLevel,
             TherapyModes.AutoBilevelWspo2,
             TherapyModes.AutoBilevelSoftStop,
             TherapyModes.AutoBiLevel_FlexPlusNaps,
@@ -148,7 +143,6 @@ namespace CalveLin.TherapyDataContainers.DataParsing.Common
         /// </summary>
         private static readonly HashSet<TherapyModes> VentBiLevelModes = new HashSet<TherapyModes>
         {
-            TherapyModes.BiLevel,
             TherapyModes.Bilevel,
             TherapyModes.IntelligentVolAssured,
             TherapyModes.BiLevelOptionsObsolete,
