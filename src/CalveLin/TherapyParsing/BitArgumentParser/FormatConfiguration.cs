@@ -52,15 +52,15 @@ namespace CalveLin.TherapyParsing.BitArgumentParser
                 Format format = this[formatId];
                 int formatLength = format == null ? 0 : format.FixedLength;
                 var recordBytes = new List<byte>();
+                EventDictionaryEntry entry;
+                if (!packet.EventDictionary.TryGetValue(data[position], out entry))
+                {
+                    throw new UdfException("Undeclared event", UDFParserErrorType.UndeclaredEvent, data[position]);
+                }
 
+                // The records merged below all carry this same ID, so they share its entry.
                 do
                 {
-                    EventDictionaryEntry entry;
-                    if (!packet.EventDictionary.TryGetValue(data[position], out entry))
-                    {
-                        throw new UdfException("Undeclared event", UDFParserErrorType.UndeclaredEvent, data[position]);
-                    }
-
                     position++;
                     if (position + (int)entry.EventSize > end)
                     {

@@ -41,15 +41,8 @@ namespace CalveLin.TherapyParsing.Common.Decoders
                 HasPeriodicData = session.HasPeriodicData
             };
 
-            if (session.TherapyDeviceSummary != null)
-            {
-                result.AddStatistics(session.TherapyDeviceSummary);
-            }
-
-            if (session.PressureHistogram != null)
-            {
-                result.AddStatistics(session.PressureHistogram);
-            }
+            result.AddStatistics(session.TherapyDeviceSummary);
+            result.AddStatistics(session.PressureHistogram);
 
             var events = new List<DeviceEvent>();
             var openPressures = new Dictionary<PressureChangeEventType, PressureChangeEvent>();
