@@ -11,11 +11,13 @@ namespace CalveLin.TherapyDataContainers.PTD.Events
             : base(DeviceEventCategory.TimeAtCategory, eventRelativeTime, seconds)
         {
             this.Type = type;
-            this.TimeAt = TimeSpan.FromSeconds(seconds);
         }
 
         public EventTimeAtTypes Type { get; private set; }
 
-        public TimeSpan TimeAt { get; private set; }
+        public TimeSpan TimeAt
+        {
+            get { return TimeSpan.FromSeconds(this.Value); }
+        }
     }
 }
