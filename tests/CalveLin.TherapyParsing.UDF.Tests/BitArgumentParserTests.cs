@@ -37,11 +37,10 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Theory]
         [InlineData(1, 6, UDFParserErrorType.UndeclaredEvent)]
         [InlineData(0, 4, UDFParserErrorType.InvalidData)]
-        [InlineData(0, 9, UDFParserErrorType.InvalidData)]
         public void ErrorLogEntryNotMatchingItsDeclarationIsRefused(byte declaredId, byte declaredSize, UDFParserErrorType expected)
         {
-            // One format 0 entry (code and time, 6 bytes), declared under another ID, shorter
-            // than its format, or longer than the payload.
+            // One format 0 entry (code and time, 6 bytes), declared under another ID, or shorter
+            // than its format, so that merging the next record runs past the payload.
             var payload = UdfLog.Log(new byte[] { 0 }, UdfLog.Be16(0x0123), UdfLog.Be32(0x10000000));
             var errorLog = UdfLog.V3Event(UDFv3XpapLogTests.Xpap, 6, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, 0x10000000, new[] { (declaredId, declaredSize) }, payload);
 

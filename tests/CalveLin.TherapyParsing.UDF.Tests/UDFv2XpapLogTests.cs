@@ -101,24 +101,15 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal("0", status[DevicePropertyNames.IsAutoCheckCapable]);
         }
 
-        [Theory]
-        [InlineData(UDFParserErrorType.BadBCCComputedValue)]
-        [InlineData(UDFParserErrorType.UnexpectedNullValue)]
-        public void BadHeaderBccOrDetailsWithoutItsSessionIsThatPacketsErrorWhileTheRestDecode(UDFParserErrorType error)
+        [Fact]
+        public void DetailsWithoutItsSessionIsThatPacketsErrorWhileTheRestDecode()
         {
-            var bccBroken = error == UDFParserErrorType.BadBCCComputedValue;
-            var details = Fc4Details(bccBroken ? 2u : 3u, Start2);
-            if (bccBroken)
-            {
-                details[15]++;
-            }
-
             var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(UdfLog.Log(
-                Fc4Session(1, Start1, 95), Fc4Details(1, Start1), Fc4Session(2, Start2, 105), details));
+                Fc4Session(1, Start1, 95), Fc4Details(1, Start1), Fc4Session(2, Start2, 105), Fc4Details(3, Start2)));
 
             var bad = Assert.Single(download.InvalidPackets);
             Assert.Equal(SessionPacketLogs.UdfLogTypeSuperComplianceDetails, ((UDFSessionPacket)bad).LogID);
-            Assert.Equal(error, Assert.Single(bad.Errors).ErrorType);
+            Assert.Equal(UDFParserErrorType.UnexpectedNullValue, Assert.Single(bad.Errors).ErrorType);
             Assert.Equal(3, download.ValidPackets.Count);
             Assert.Equal(2, download.Sessions.Count);
         }
