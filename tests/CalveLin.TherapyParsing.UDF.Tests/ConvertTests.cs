@@ -4,6 +4,7 @@ using CalveLin.TherapyDataContainers;
 using CalveLin.TherapyDataContainers.Base;
 using CalveLin.TherapyDataContainers.DataParsing.Common.Interfaces;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
@@ -29,14 +30,14 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         private static byte[] V1Log(SessionPacketLogs logId)
         {
             var payload = UdfLog.Log(
-                new byte[] { 0, 8, 0, 0 }, UdfLog.Be32(UdfLog.Time(Start)),
-                new byte[] { 3, 5, 0, 0, 3 },
-                new byte[] { 12, 5, 0, 0, 0 },
-                new byte[] { 13, 6, 0, 0 }, UdfLog.Be16(1000),
-                new byte[] { 9, 5, 0, 10, 3 },
-                new byte[] { 24, 6, 0, 60, 0x04, 0xC4 },
-                new byte[] { 25, 7, 0, 30, 5, 0, 0 },
-                new byte[] { 4, 5 }, UdfLog.Be16(3600), new byte[] { 2 });
+                UDFv1LogTests.Timestamp(Start),
+                UDFv1LogTests.Record(EventCodes.StateTransition, 0, 3),
+                UDFv1LogTests.Record(EventCodes.TherapyMode, 0, 0),
+                UDFv1LogTests.Record(EventCodes.Cpap, 0, UdfLog.Be16(1000)),
+                UDFv1LogTests.Record(EventCodes.Humidifier, 10, 3),
+                UDFv1LogTests.Record(EventCodes.ComplianceToggle, 60, 0x04, 0xC4),
+                UDFv1LogTests.Record(EventCodes.ApneaTimeOverThreshold, 30, 5, 0, 0),
+                UDFv1LogTests.Record(EventCodes.ErrorTransition, 3600, 2));
             return UdfLog.V1Event(0, 0, (byte)logId, 1, UdfLog.Time(Start), payload);
         }
 
@@ -191,7 +192,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         {
         }
 
-        private sealed class OtherDataFormat : IDeviceDataFormat
+        internal sealed class OtherDataFormat : IDeviceDataFormat
         {
         }
     }

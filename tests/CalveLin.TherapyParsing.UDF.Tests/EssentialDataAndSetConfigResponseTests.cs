@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using CalveLin.TherapyDataContainers.DataParsing.Common.Interfaces;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
 using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv2;
@@ -54,7 +53,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         [Fact]
         public void InputThatIsNotAUdfDownloadGivesNoEssentialData()
         {
-            Assert.Empty(new UnifiedDeviceDataFormatFactory(2).FilterUDFDownToEssentialTherapyData(new OtherDataFormat()));
+            Assert.Empty(new UnifiedDeviceDataFormatFactory(2).FilterUDFDownToEssentialTherapyData(new ConvertTests.OtherDataFormat()));
         }
 
         [Theory]
@@ -112,10 +111,6 @@ namespace CalveLin.TherapyParsing.UDF.Tests
                 default:
                     return null;
             }
-        }
-
-        private sealed class OtherDataFormat : IDeviceDataFormat
-        {
         }
     }
 }

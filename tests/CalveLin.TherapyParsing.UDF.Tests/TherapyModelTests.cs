@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CalveLin.TherapyDataContainers.DataParsing.UDF;
+using CalveLin.TherapyDataContainers.DataParsing.UDF.UDFv1;
 using CalveLin.TherapyDataContainers.Exception;
 using CalveLin.TherapyDataContainers.PTD;
 using CalveLin.TherapyDataContainers.PTD.Events;
@@ -30,15 +31,15 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             // at 30 s; a periodic time update adds 1020 minutes; an internal time stamp sets the
             // clock to 20 h.
             var payload = UdfLog.Log(
-                new byte[] { 0, 8, 0, 0 }, UdfLog.Be32(UdfLog.Time(Start)),
-                new byte[] { 3, 5, 0, 0, 3 },
-                new byte[] { 12, 5, 0, 0, 0 },
-                new byte[] { 13, 6, 0, 0 }, UdfLog.Be16(1000),
-                new byte[] { 9, 5, 0, 10, 3 },
-                new byte[] { 2, 4, 0, 0 },
-                new byte[] { 10, 5, 0, 5, 2 },
-                new byte[] { 0, 8, 0, 0 }, UdfLog.Be32(UdfLog.Time(Start.AddHours(20))),
-                new byte[] { 4, 5, 0, 60, 2 });
+                UDFv1LogTests.Timestamp(Start),
+                UDFv1LogTests.Record(EventCodes.StateTransition, 0, 3),
+                UDFv1LogTests.Record(EventCodes.TherapyMode, 0, 0),
+                UDFv1LogTests.Record(EventCodes.Cpap, 0, UdfLog.Be16(1000)),
+                UDFv1LogTests.Record(EventCodes.Humidifier, 10, 3),
+                UDFv1LogTests.Record(EventCodes.TimeUpdatePeriodic, 0),
+                UDFv1LogTests.Record(EventCodes.FlexSetting, 5, 2),
+                UDFv1LogTests.Timestamp(Start.AddHours(20)),
+                UDFv1LogTests.Record(EventCodes.ErrorTransition, 60, 2));
 
             var session = Decode(UdfLog.V1Event(0, 0, (byte)SessionPacketLogs.DetailedLog, 1, UdfLog.Time(Start), payload)).Sessions.Single();
 

@@ -155,13 +155,13 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             return UdfLog.V1Event(Xpap, 0, (byte)SessionPacketLogs.SummaryRun, 1, UdfLog.Time(start), payload);
         }
 
-        private static byte[] Timestamp(DateTime time)
+        internal static byte[] Timestamp(DateTime time)
         {
             return Record(EventCodes.InternalTimestamp, 0, UdfLog.Be32(UdfLog.Time(time)));
         }
 
         /// <summary>One XPAP record: code, length (with the 4 header bytes), relative time, data.</summary>
-        private static byte[] Record(EventCodes code, int relativeSeconds, params byte[] data)
+        internal static byte[] Record(EventCodes code, int relativeSeconds, params byte[] data)
         {
             return UdfLog.Log(new[] { (byte)code, (byte)(4 + data.Length) }, UdfLog.Be16(relativeSeconds), data);
         }

@@ -247,11 +247,9 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         /// </summary>
         private static byte[] DiagnosticLogs(byte family, byte fcv)
         {
-            var error = UdfLog.Log(new byte[] { 0, 0x01, 0x23 }, UdfLog.Be32(UdfLog.Time(Start1.AddMinutes(30))), new byte[] { 0xAB });
-            var device = UdfLog.Log(new byte[] { 0, 0x04, 0x56 }, UdfLog.Be32(UdfLog.Time(Start1.AddMinutes(5))));
             return UdfLog.Log(
-                UdfLog.V3Event(family, fcv, (byte)SessionPacketLogs.UdfLogTypeErrors, 0, UdfLog.Time(Start1), new (byte, byte)[] { (0, 7) }, error),
-                UdfLog.V3Event(family, fcv, (byte)SessionPacketLogs.UdfLogTypeDevice, 0, UdfLog.Time(Start1), new (byte, byte)[] { (0, 6) }, device));
+                UDFv3XpapLogTests.DiagnosticLog(family, fcv, SessionPacketLogs.UdfLogTypeErrors, 0x0123, Start1.AddMinutes(30), 0xAB),
+                UDFv3XpapLogTests.DiagnosticLog(family, fcv, SessionPacketLogs.UdfLogTypeDevice, 0x0456, Start1.AddMinutes(5)));
         }
 
         private static void AssertDiagnostics(UDFDownload download)

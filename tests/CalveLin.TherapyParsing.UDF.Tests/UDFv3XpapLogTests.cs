@@ -152,8 +152,14 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         /// <summary>An error or device log packet with one format 0 entry: code, time, extra bytes.</summary>
         internal static byte[] DiagnosticLog(SessionPacketLogs logId, int code, DateTime time, params byte[] data)
         {
+            return DiagnosticLog(Xpap, 6, logId, code, time, data);
+        }
+
+        /// <summary>The same diagnostic log packet for the given family and content version.</summary>
+        internal static byte[] DiagnosticLog(byte family, byte fcv, SessionPacketLogs logId, int code, DateTime time, params byte[] data)
+        {
             var entry = UdfLog.Log(UdfLog.Be16(code), UdfLog.Be32(UdfLog.Time(time)), data);
-            return UdfLog.V3Event(Xpap, 6, (byte)logId, 0, UdfLog.Time(time), new (byte, byte)[] { (0, (byte)entry.Length) }, UdfLog.Log(new byte[] { 0 }, entry));
+            return UdfLog.V3Event(family, fcv, (byte)logId, 0, UdfLog.Time(time), new (byte, byte)[] { (0, (byte)entry.Length) }, UdfLog.Log(new byte[] { 0 }, entry));
         }
     }
 }
