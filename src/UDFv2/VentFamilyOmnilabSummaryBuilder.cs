@@ -478,21 +478,21 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
                 float connectionDurationInMinutes = (float)totalConnectDuration.TotalMinutes;
                 // This block only runs when TimeWeightedSampleCounter is non-zero. With no
                 // samples, TotalTimeOfLargeLeakPct is never set.
-                TimeSpan? periodicBreathingTimeAt = summary.GetStatistic(TimeAtTypes.PeriodicBreathingTimeAt);
+                TimeSpan? largeLeakTimeAt = summary.GetStatistic(TimeAtTypes.LargeLeakTimeAt);
 
                 //Time stats need to be munged a bit.
-                if (periodicBreathingTimeAt == null)
+                if (largeLeakTimeAt == null)
                 {
-                    periodicBreathingTimeAt = TimeSpan.Zero;
-                    summary.SetStatistic(TimeAtTypes.PeriodicBreathingTimeAt, periodicBreathingTimeAt.Value);
+                    largeLeakTimeAt = TimeSpan.Zero;
+                    summary.SetStatistic(TimeAtTypes.LargeLeakTimeAt, largeLeakTimeAt.Value);
                 }
 
-                // The percentage is taken from the periodic breathing time, divided by the connect
+                // The percentage is taken from the large-leak time, divided by the connect
                 // minutes and scaled to 100. Example: 30 minutes against 240 connect minutes gives
                 // 12.5.
                 float totalTimeOfLargeLeakPct = connectionDurationInMinutes == 0.0f
                                               ? 0.0f
-                                              : ((float)periodicBreathingTimeAt.Value.TotalMinutes / connectionDurationInMinutes) * 100.0f;
+                                              : ((float)largeLeakTimeAt.Value.TotalMinutes / connectionDurationInMinutes) * 100.0f;
 
                 summary.SetStatistic(MMAPTypes.TotalTimeOfLargeLeakPct, totalTimeOfLargeLeakPct);
             }

@@ -110,6 +110,8 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(1f, summary.GetStatistic(MMAPTypes.CentralApneaIndex), 3);
             Assert.Equal(1f, summary.GetStatistic(MMAPTypes.SnoreIndex), 3);
             Assert.Equal(TimeSpan.FromSeconds(90), summary.GetStatistic(TimeAtTypes.LargeLeakTimeAt));
+            // 1.5 large-leak minutes of 60 connect minutes.
+            Assert.Equal(2.5f, summary.GetStatistic(MMAPTypes.TotalTimeOfLargeLeakPct), 3);
             Assert.Equal(10f, summary.GetStatistic(MMAPTypes.CpapAvg), 3);
             Assert.Equal(25f, summary.GetStatistic(MMAPTypes.TotalLeakAvg), 3);
             Assert.Equal(5f, summary.GetStatistic(MMAPTypes.UnintentionalLeakAvg), 3);
