@@ -468,14 +468,14 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv1
             // a "disconnect" state change is added ONLY IF
             //  -- the last event is a state change, and
             //  -- that state change is not a disconnect
-            if (completedSession.EventLog[
+            if (completedSession.EventLog.Count > 0 &&
+                completedSession.EventLog[
                 completedSession.EventLog.Count - 1] is StateChangeEvent &&
                 ((StateChangeEvent)completedSession.EventLog[completedSession.EventLog.Count - 1])
                 .Type != StateChangeEventType.Disconnect)
             {
                 // This closes an open state so that every completed session whose last event is a
-                // state change ends in a disconnect. EventLog[Count - 1] assumes the session has
-                // at least one event, so an empty log would fail here.
+                // state change ends in a disconnect. An empty log is left without a disconnect.
                 completedSession.AddEvent(new
                     StateChangeEvent(StateChangeEventType.Disconnect,
                                     completedSession.LastEventRelativeTime));
@@ -1168,6 +1168,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv1
 
                         break;
                 case EventCodes.VpapStPressureAssistMinLegacy:
+                        eventEnumerator.TryMoveNext();
+
                         break;
             }
         }

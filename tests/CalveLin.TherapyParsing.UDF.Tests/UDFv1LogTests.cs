@@ -85,6 +85,41 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(TherapyModes.CPAP, download.Sessions.Single(s => s.SessionStartTime == Start1).TherapyMode);
         }
 
+        [Fact]
+        public void TherapyModeChangeAsTheLastRecordLeavesAnEmptySplitNightSession()
+        {
+            var payload = UdfLog.Log(
+                Timestamp(Start1),
+                Record(EventCodes.StateTransition, 0, 3),
+                Record(EventCodes.TherapyMode, 0, 0),
+                Record(EventCodes.TherapyMode, 600, 4));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(1).Create(Xpap1(Start1, payload));
+
+            Assert.Empty(download.InvalidPackets);
+            var second = download.Sessions.Single(s => s.SessionStartTime == Start1.AddSeconds(600));
+            Assert.Empty(second.EventLog);
+            Assert.Equal(TherapyModes.AutoAdjustCPAP, second.TherapyMode);
+        }
+
+        [Fact]
+        public void LegacyPressureAssistRecordsAreSkippedWithTheirValue()
+        {
+            var payload = UdfLog.Log(
+                Timestamp(Start1),
+                Record(EventCodes.StateTransition, 0, 3),
+                Record(EventCodes.TherapyMode, 0, 0),
+                Record(EventCodes.VpapStPressureAssistMaxLegacy, 0, 9),
+                Record(EventCodes.VpapStPressureAssistMinLegacy, 0, 5),
+                Record(EventCodes.ErrorTransition, 1200, 2));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(1).Create(Xpap1(Start1, payload));
+
+            Assert.Empty(download.InvalidPackets);
+            var session = Assert.Single(download.Sessions);
+            Assert.Equal((SessionStopConditions.StopWithConnectButton, TimeSpan.FromSeconds(1200)), (session.StopCondition, session.Duration));
+        }
+
         [Theory]
         [InlineData(Xpap, SessionPacketLogs.ComplianceLog, (byte)EventCodes.InternalTimestamp, UDFParserErrorType.UnknownPacketLogId)]
         [InlineData(Xpap, SessionPacketLogs.SummaryRun, (byte)EventCodes.StateTransition, UDFParserErrorType.FirstV1EventNotExpectedType)]
