@@ -101,6 +101,12 @@ namespace CalveLin.TherapyParsing.UDF.Decoders
                     // is silently ignored rather than rejected.
                     int packetLengthStartIndex = index + 1; //NOTE we skip the major version byte which why we get in at index +1
 
+                    //Not enough bytes left to hold the two-byte packet length
+                    if ((packetLengthStartIndex + 1) >= length)
+                    {
+                        return null;
+                    }
+
                     //Get the packet length
                     int length1 = (int)byteManipulator.TwoByte(logData, packetLengthStartIndex);
 

@@ -65,6 +65,15 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Null(new UnifiedDeviceDataFormatFactory(version).Create(log));
         }
 
+        [Theory]
+        [InlineData(1)]
+        public void TwoBytesLeftAfterTheLastPacketGiveNull(byte version)
+        {
+            var log = UdfLog.Log(Event(version), new byte[] { version, 0 });
+
+            Assert.Null(new UnifiedDeviceDataFormatFactory(version).Create(log));
+        }
+
         [Fact]
         public void RecordReadPastTheEndOfThePayloadMakesThePacketInvalid()
         {
