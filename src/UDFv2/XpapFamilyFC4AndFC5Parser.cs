@@ -206,7 +206,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
                         // skipped so the next event code lines up.
                         if (((Q60SeriesTorchAutoAndEncoreConnectTherapyData)session.DeviceSpecificTherapySessionData).HasLimitedFunctionality)
                         {
-                            eventEnumerator.TryMove(4); // skip the 4 byte payload
+                            eventEnumerator.TryMove(3); // skip the rest of the 4 byte payload
                         }
                         else
                         {

@@ -114,6 +114,26 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2, download.Sessions.Count);
         }
 
+        [Fact]
+        public void Fcv5LimitedFunctionalityHumidificationChangeSkipsOnlyItsPayload()
+        {
+            // Begin (limited functionality; auto bi-level, its 5 pressure and 8 other bytes
+            // skipped), connect at 60 s, a humidification change, disconnect at 3660 s with 13
+            // statistics bytes, end at 3720 s.
+            var payload = UdfLog.Log(
+                new byte[] { (byte)XpapFC4ComplianceEventCodes.SessionBegin, 0x80, 0x60 }, new byte[13],
+                new[] { (byte)XpapFC4ComplianceEventCodes.PatientConnect }, UdfLog.Be16(60), new byte[2],
+                new[] { (byte)XpapFC4ComplianceEventCodes.HumidificationChange }, new byte[4],
+                new[] { (byte)XpapFC4ComplianceEventCodes.PatientDisconnect }, UdfLog.Be16(3600), new byte[13],
+                new[] { (byte)XpapFC4ComplianceEventCodes.SessionEnd }, UdfLog.Be16(60), new byte[5]);
+
+            var (download, ptd) = UdfLog.Decode(UdfLog.V2Event(Xpap, 5, (byte)SessionPacketLogs.UdfLogTypeCompliance, 1, UdfLog.Time(Start1), payload));
+
+            Assert.Empty(download.InvalidPackets);
+            var session = Assert.Single(ptd.Sessions);
+            Assert.Equal(TherapyModes.ASVAutomatic, session.TherapyMode);
+            Assert.Contains(session.EventLog.OfType<StateChangeEvent>(), e => e.Type == StateChangeEventType.PatientDisconnect && e.EventRelativeTime == TimeSpan.FromSeconds(3660));
+        }
 
         private static byte[] Be16s(params int[] values)
         {
