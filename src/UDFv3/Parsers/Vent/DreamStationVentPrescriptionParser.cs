@@ -95,8 +95,9 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
             VentFC6PrescriptionSettingsIDs lastSetting = (VentFC6PrescriptionSettingsIDs)lastSettingID;
             bool hasPossiblyValidUnparsableData = false;
             List<SettingsChangeEvent> settingChangeEvents = new List<SettingsChangeEvent>();
-            // -1 is outside the defined comfort codes and acts as "no comfort type yet". Only the
-            // mode-attribute case assigns a real code to this local.
+            // -1 is outside the defined comfort codes and acts as "no comfort type yet". The
+            // mode-attribute case assigns a real code to this local, and the comfort setting case
+            // takes the code that the mode attribute stored in the event.
             VentFC6ComfortTypeCodes comfortType = (VentFC6ComfortTypeCodes)(-1);
 
             DreamstationVentTherapyData therapyData = session == null ? null : session.DeviceSpecificTherapySessionData as DreamstationVentTherapyData;
@@ -408,6 +409,12 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
 
                 case GenericPrescriptionMessageAttributes.ComfortSettingsId:
                     byte comfortSetting;
+                    string comfortTypeName;
+                    VentFC6ComfortTypeCodes parsedComfortType;
+                    if (ev.Data.TryGetValue("Comfort Type", out comfortTypeName) && Enum.TryParse(comfortTypeName, out parsedComfortType))
+                    {
+                        comfortType = parsedComfortType;
+                    }
                     ParseComforSetting(eventEnumerator, settingID, ev.Data, false, settingChangeEvents, out hasPossiblyValidUnparsableData, comfortType, out comfortSetting);
                     // The flex level goes into the summary only for non set-config events and only
                     // when the session mode counts as a flex mode.
@@ -1077,7 +1084,6 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
             const int expectedPayloadLength = 1;
 
             hasPossiblyValidUnparsableData = false;
-            comfortType = (VentFC6ComfortTypeCodes)(-1);
             comfortSetting = 0;
 
             int payloadLength = eventEnumerator.TryGetNext();
