@@ -158,6 +158,16 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2u, Assert.Single(download.Sessions.Cast<TherapySession>()).SessionID);
         }
 
+        [Fact]
+        public void NonPressureStatisticsWithTheUnintendedLeakButNoPeriodicBreathingEndAtTheirSize()
+        {
+            var (download, ptd) = UdfLog.Decode(UdfLog.Log(VentSession(1, Start1, CpapPrescription(0), new byte[] { 6, 80 }, new byte[] { 5 }), VentDetails(1, Start1)));
+
+            Assert.Empty(download.InvalidPackets);
+            var summary = Assert.IsType<DreamstationVentSeriesSummary>(Assert.Single(ptd.Sessions).TherapyDeviceSummary);
+            Assert.Equal(5f, summary.GetStatistic(MMAPTypes.UnintendedLeakAverage), 3);
+        }
+
         /// <summary>CPAP 10 (mode attribute C-Flex+, no automated airway management), ramp 15 min.</summary>
         private static byte[] CpapPrescription(byte mode)
         {
@@ -183,8 +193,14 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         /// </summary>
         private static byte[] VentSession(uint id, DateTime start, byte[] prescription, params byte[] pressureStatistics)
         {
+            return VentSession(id, start, prescription, pressureStatistics, new byte[0]);
+        }
+
+        /// <summary>A ventilator session whose non-pressure statistics end with the given fields after b20.</summary>
+        private static byte[] VentSession(uint id, DateTime start, byte[] prescription, byte[] pressureStatistics, byte[] appendedStatistics)
+        {
             var alarms = new byte[] { 0, 1, 3, 2, 1, 1 };
-            var nonPressure = UdfLog.Log(UdfLog.Be16(2), new byte[12], new byte[] { 25, 0, 0, 15, 45, 80, 7 });
+            var nonPressure = UdfLog.Log(UdfLog.Be16(2), new byte[12], new byte[] { 25, 0, 0, 15, 45, 80, 7 }, appendedStatistics);
             var payload = UdfLog.Log(
                 new byte[] { 0, 0x10 }, new byte[] { 1 }, prescription, new byte[] { 2 }, alarms,
                 new byte[] { 4 }, Connect, new byte[] { 5 }, UdfLog.Be16(3600), pressureStatistics, new byte[] { 10 }, nonPressure,

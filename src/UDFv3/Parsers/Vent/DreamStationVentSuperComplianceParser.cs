@@ -511,11 +511,14 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.Vent
                 value = eventEnumerator.TryGetNext();
                 nonPressureStatisticsEvent.Data.Add("Average Unintended System Leak", value.ToString());
                 summaryBuilder.AccumulateAverageUnintendedLeak(value);
-                bytesRead += 2; // b22,b23
-                eventEnumerator.TryMoveNext();
-                value = byteManipulator.TryTwoByte(eventEnumerator);
-                nonPressureStatisticsEvent.Data.Add("Minutes In Periodic Breathing", value.ToString());
-                summaryBuilder.IncrementTimeOfPeriodicBreathing(TimeSpan.FromMinutes(value));
+                if (eventSize >= 24)
+                {
+                    bytesRead += 2; // b22,b23
+                    eventEnumerator.TryMoveNext();
+                    value = byteManipulator.TryTwoByte(eventEnumerator);
+                    nonPressureStatisticsEvent.Data.Add("Minutes In Periodic Breathing", value.ToString());
+                    summaryBuilder.IncrementTimeOfPeriodicBreathing(TimeSpan.FromMinutes(value));
+                }
             }
             return nonPressureStatisticsEvent;
         }
