@@ -76,9 +76,13 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.XpapFCV6
                         ParseRepetitionSetting(eventEnumerator, argumentSizeIndex, currentEvent.Data);
                         break;
 
-                    // A 0x16 byte is consumed as the ID only, and the bytes after it are read as
-                    // further setting IDs on the next pass.
+                    // A 0x16 setting is not decoded; its size byte and value bytes are stepped over.
                     case (int)XpapFC06CannedMsgArgumentSize.CMS: // 0x16
+                        int cmsArgSize = eventEnumerator.TryGetNext();
+                        for (int i = 0; i < cmsArgSize; i++)
+                        {
+                            eventEnumerator.TryMoveNext();
+                        }
                         break;
                 }
             }//end of while loop
