@@ -416,6 +416,12 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFvN
             {
                 // Extract packet length
                 int packetLengthOffset = curIndex + CommonPacketIndices.PacketLength;
+                if (packetLengthOffset + 1 >= logDataLen)
+                {
+                    // Not enough bytes left for the length field, so the packet cannot be framed.
+                    return null;
+                }
+
                 // The length field sits at offset 1 of each packet and covers the whole packet,
                 // header included, so it alone decides where the next packet begins.
                 int packetLength = byteManipulator.TwoByte(logData, packetLengthOffset);

@@ -67,6 +67,7 @@ namespace CalveLin.TherapyParsing.UDF.Tests
 
         [Theory]
         [InlineData(1)]
+        [InlineData(2)]
         public void TwoBytesLeftAfterTheLastPacketGiveNull(byte version)
         {
             var log = UdfLog.Log(Event(version), new byte[] { version, 0 });
