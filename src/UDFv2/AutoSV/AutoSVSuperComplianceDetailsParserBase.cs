@@ -149,17 +149,16 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2.AutoSV
         {
             var key = _eventEnumerator.TryGetNext();
             var isHumidifierPresent = false;
+            var humidifierNoChange = false;
             var bypassSystemOneHumidification = false;
-            var trackingHumidifier = false;
             var humidifierSetting = (byte)0;
             var trueHumidifierSetting = (byte)0;
-            AutoSVHelpers.UnpackHumidifierSettingFCV0(key, out isHumidifierPresent, out bypassSystemOneHumidification, out trackingHumidifier, out humidifierSetting, out trueHumidifierSetting);
+            AutoSVHelpers.UnpackHumidifierSettingFCV0(key, out isHumidifierPresent, out humidifierNoChange, out bypassSystemOneHumidification, out humidifierSetting, out trueHumidifierSetting);
 
             EventData.Add("Humidifier Present", isHumidifierPresent.ToString());
             if (isHumidifierPresent)
             {
-                // The entry labelled Bypass is filled from the tracking flag, not the bypass flag.
-                EventData.Add("Bypass System One Humidification", trackingHumidifier.ToString());
+                EventData.Add("Bypass System One Humidification", bypassSystemOneHumidification.ToString());
                 EventData.Add("Humidifier Setting", humidifierSetting.ToString());
             }
 
