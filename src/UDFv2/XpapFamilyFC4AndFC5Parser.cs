@@ -1864,7 +1864,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
         }
 
         /// <summary>
-        /// FC4 See Issue #976 for details.  If comfortEnable is true, we need to use the resulting comfortType to
+        /// FC4: If comfortEnable is true, we need to use the resulting comfortType to
         /// figure out the therapy mode of our session, which means this one line of bytes in the UDF constitutes
         /// a therapy mode change.  We need to throw another StateChangeEvent in the log at the place the bytes
         /// appear, as well as update our session's therapyMode field and adjust other summary material based

@@ -193,7 +193,6 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.AutoSV
             // A stable sort keeps events that share a timestamp in the order they were added. This
             // matters because the snapshot readings all share one start time.
             Utility.StableSort(session.EventLog);
-            // Bug 26124
             SessionSummary tss = session.TherapyDeviceSummary;
             if (tss != null)
             {
