@@ -79,10 +79,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.XpapFCV6
                     // A 0x16 setting is not decoded; its size byte and value bytes are stepped over.
                     case (int)XpapFC06CannedMsgArgumentSize.CMS: // 0x16
                         int cmsArgSize = eventEnumerator.TryGetNext();
-                        for (int i = 0; i < cmsArgSize; i++)
-                        {
-                            eventEnumerator.TryMoveNext();
-                        }
+                        eventEnumerator.TryMove(cmsArgSize);
                         break;
                 }
             }//end of while loop
