@@ -492,6 +492,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv1
                 if (completedSession.DataSource == DeviceDataSource.PlaybackRun)
                 {
                     completedSession.AddStatistics(histogramBuilder.PressureHistogram);
+                    // A connection still open at the end of the session is closed at its last event.
+                    summaryBuilder.SetConnectEnd(completedSession.LastEventRelativeTime);
                     completedSession.AddStatistics(summaryBuilder.CompleteSummary());
                 }
             }

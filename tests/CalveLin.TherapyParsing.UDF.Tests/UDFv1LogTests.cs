@@ -103,6 +103,24 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         }
 
         [Fact]
+        public void ConnectionStillOpenAtTheEndCountsUpToTheLastRecord()
+        {
+            // Connected from 600 s with no stop record; the last record is at 4200 s, so one hour.
+            var payload = UdfLog.Log(
+                Timestamp(Start1),
+                Record(EventCodes.StateTransition, 600, 3),
+                Record(EventCodes.TherapyMode, 0, 0),
+                Record(EventCodes.Cpap, 0, UdfLog.Be16(1000)),
+                Record(EventCodes.ComplianceToggle, 60, 0x04, 0x12, 0xC4),
+                Record(EventCodes.Humidifier, 3540, 3));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(1).Create(Xpap1(Start1, payload));
+
+            var summary = Assert.IsType<SleepTrendSummary2>(Assert.Single(download.Sessions).TherapyDeviceSummary);
+            Assert.Equal(1f, summary.HypopneaIndex, 3);
+        }
+
+        [Fact]
         public void LegacyPressureAssistRecordsAreSkippedWithTheirValue()
         {
             var payload = UdfLog.Log(

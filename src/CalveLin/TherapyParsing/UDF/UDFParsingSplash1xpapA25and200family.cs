@@ -74,9 +74,9 @@ namespace CalveLin.TherapyParsing.UDF
         /// <returns></returns>
         public SleepTrendSummary2 CompleteSummary()
         {
-            // Includes the open connect interval measured from its start, e.g. 6.5 h closed plus
-            // an open interval begun at 1.5 h gives 8 h.
-            float allHours = (float)(aggregateConnectTime.TotalHours + currentRelTime.TotalHours);
+            // Only closed connect intervals count; the caller closes an open one with SetConnectEnd
+            // first. For example, 6.5 h closed plus 1.5 h closed gives 8 h.
+            float allHours = (float)aggregateConnectTime.TotalHours;
             summary.ApneaIndex = ComputeIndex(allHours, apneaCounter);
             summary.HypopneaIndex = ComputeIndex(allHours, hypopneaCounter);
             summary.SevereSnoringIndex = ComputeIndex(allHours, severeSnoreCounter);
@@ -118,8 +118,7 @@ namespace CalveLin.TherapyParsing.UDF
                 // Only a tracked interval is added; an end with no matching start is ignored.
                 // Start 1 h, end 7.5 h adds 6.5 h.
                 aggregateConnectTime += (relativeTime - currentRelTime);
-                // Cleared so CompleteSummary does not count this interval a second time as still
-                // open.
+                // Cleared until the next start.
                 currentRelTime = TimeSpan.Zero;
             }
 
