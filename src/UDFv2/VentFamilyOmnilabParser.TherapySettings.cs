@@ -44,20 +44,18 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv2
 			if (triggerType == OmnilabTriggerType.Flow)
 			{
 				uint tempRx = eventEnumerator.TryGetNext();
-				// The raw value is in tenths. It is rounded to one decimal and then truncated to
-				// int, so a raw 35 gives 3.5 and then 3. The stored text and the range check both
-				// use the truncated value.
-				int fts = (int)Math.Round(tempRx * 0.1f, 1);
+				// The raw value is in tenths, so a raw 35 gives 3.5. The stored text and the checks
+				// use that value.
+				decimal fts = Math.Round(tempRx / 10m, 1);
 				settings.Add("FlowTriggerSensitivity", fts.ToString(CultureInfo.InvariantCulture));
 
 				// range check and resolution check the Flow Trigger Sensitivity
 				OmniLabModeSetting modeSetting = GetModeSetting(therapyMode, OmnilabModeAttributeCodes.PrimeMode, "Flow Trigger Sensitivity");
-				// The resolution test only catches something if the division truncates. If the
-				// division produces a fractional result, multiplying back gives fts again and the
-				// test always passes.
+				// A value off the resolution's steps leaves a remainder, so a 3.5 fails a
+				// resolution of 1.
 				if ((fts < modeSetting.MinValue) ||
 					(fts > modeSetting.MaxValue) ||
-					(((fts / modeSetting.Resolution) * modeSetting.Resolution) != fts))
+					((fts % modeSetting.Resolution) != 0))
 				{
 					throw new UdfException("Bad Flow Trigger Sensitivity Rx setting", UDFParserErrorType.BadFlowTriggerSensitivityTimed, fts);
 				}

@@ -147,6 +147,19 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(2u, Assert.Single(download.Sessions).SessionID);
         }
 
+        [Fact]
+        public void OmnilabFlowTriggerSensitivityOffItsWholeStepsIsThatPacketsError()
+        {
+            // Bi-level with a flow trigger sensitivity of raw 35 tenths, 3.5; the limits are 1 to 9 in whole steps.
+            var payload = UdfLog.Log(new byte[] { (byte)OmnilabComplianceEventCodes.sessionBegin, (byte)OmnilabTherapyModeCodes.BiLevel, (byte)OmnilabTriggerType.Flow, 35, 30, (byte)OmnilabModeAttributeCodes.PrimeMode }, new byte[40]);
+            var log = UdfLog.Log(UdfLog.V2Event(Vent, 5, (byte)SessionPacketLogs.UdfLogTypeSuperCompliance, 1, UdfLog.Time(Start1), payload), Session(5, 2, Start2, 1000));
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(2).Create(log);
+
+            Assert.Equal(UDFParserErrorType.BadFlowTriggerSensitivityTimed, Assert.Single(Assert.Single(download.InvalidPackets).Errors).ErrorType);
+            Assert.Equal(2u, Assert.Single(download.Sessions).SessionID);
+        }
+
 
         private static byte[] T3(int seconds)
         {
