@@ -74,6 +74,23 @@ namespace CalveLin.TherapyParsing.UDF.Tests
         }
 
         [Fact]
+        public void CpapPressurePointsGiveTheTimeWeightedMepap()
+        {
+            // 10 cmH2O at 120 s, 12 at 720 s and 11 at 1320 s: (10 x 600 + 12 x 600) / 1200 = 11.
+            var dictionary = new (byte, byte)[] { ((byte)SCD.CpapPressure, 3) };
+            var payload = UdfLog.Log(
+                new[] { (byte)SCD.CpapPressure }, UdfLog.Be16(120), new byte[] { 100 },
+                new[] { (byte)SCD.CpapPressure }, UdfLog.Be16(600), new byte[] { 120 },
+                new[] { (byte)SCD.CpapPressure }, UdfLog.Be16(600), new byte[] { 110 });
+            var details = UdfLog.V3Event(Xpap, 6, (byte)SessionPacketLogs.UdfLogTypeSuperComplianceDetails, 1, UdfLog.Time(Start1), dictionary, payload);
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(UdfLog.Log(Session(1, Start1), details));
+
+            Assert.Empty(download.InvalidPackets);
+            Assert.Equal(11f, download.FindSession(1).TherapyDeviceSummary.GetStatistic(MMAPTypes.MEPAP), 3);
+        }
+
+        [Fact]
         public void AutoCpapSessionWithoutPressureStatisticsAfterItsLastDisconnectIsInvalidWhileTheOtherDecodes()
         {
             var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(UdfLog.Log(Session(1, Start1), Session(2, Start2, 1)));

@@ -315,6 +315,7 @@ namespace CalveLin.TherapyDataContainers.PTD
         Max,
         MaxPressureOfLastEZStartRamp,
         MaxIPAP,
-        MaxLeak
+        MaxLeak,
+        MEPAP
     }
 }

@@ -621,6 +621,13 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFv3.Parsers.XpapFCV6
       // because interpolated points are appended out of time order.
       Utility.StableSort(session.EventLog);
 
+      // The MEPAP stat is the time-weighted mean of the CPAP pressure points; it is stored only
+      // when the points span some connected time.
+      if (totalTime_secs > 0)
+      {
+        session.TherapyDeviceSummary.SetStatistic(MMAPTypes.MEPAP, totalPressure / totalTime_secs);
+      }
+
       // The snore-by-pressure histogram is built only for auto modes. Snore counts from other
       // modes are parsed but discarded.
       if (TherapyModeUtilities.IsAutoMode(session.TherapyMode, session.TherapyModeVariant))
