@@ -110,6 +110,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFvN
             }
             public PeriodicChannel Channel { get; set; }
             public UInt32 SamplesPerDataRecord { get; set; }
+            public UInt32 SampleSize { get; set; }
             public List<Byte> Data = new List<Byte>();
         }
 
@@ -153,6 +154,7 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFvN
 
             parsedResult.PeriodicChannelCode = channelDesc.ChannelTypeCode;
             parsedResult.SamplesPerDataRecord = channelDesc.SamplesPerDataRecord;
+            parsedResult.SampleSize = expectedSampleSizePerChannel[parsedResults.Count];
 
             parsedResult.Channel = udfDownload.FindPeriodicChannel(session.SessionID, parsedResult.PeriodicChannelType);
             SensorParserConfig.ChannelConfig channelConfig = new SensorParserConfig.ChannelConfig();
@@ -194,6 +196,8 @@ namespace CalveLin.TherapyParsing.UDF.Decoders.UDFvN
             {
                for (int i = 0; i < parsedResult.SamplesPerDataRecord; i++)
                {
+                  // A sample wider than a byte is big-endian, so its byte-wide value is its last byte.
+                  CachedDataStart += (int)parsedResult.SampleSize - 1;
                   parsedResult.Data.Add(packet.RawUDFData[CachedDataStart]);
                   CachedDataStart += 1;
                }

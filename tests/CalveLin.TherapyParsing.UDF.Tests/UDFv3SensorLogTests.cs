@@ -42,6 +42,19 @@ namespace CalveLin.TherapyParsing.UDF.Tests
             Assert.Equal(new[] { 97, 96, 95, 94 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.O2Saturation).WaveLets.Values).Samples);
         }
 
+        [Fact]
+        public void SixteenBitHeartRateSamplesKeepTheOxygenSaturationSamplesAligned()
+        {
+            // Each record holds a two-byte heart rate sample, then a one-byte saturation sample.
+            var sensor = UdfLog.Periodic(3, (byte)FamilyTypes.SensorFamily, 1, (byte)SessionPacketLogs.UdfLogTypeSensor, 1, UdfLog.Time(Start.AddSeconds(60)), 2, 1, new (byte, int, byte)[] { (0, 1, 16), (1, 1, 8) }, 0, 0, 60, 97, 0, 61, 96);
+
+            var download = (UDFDownload)new UnifiedDeviceDataFormatFactory(3).Create(UdfLog.Log(UDFv3XpapLogTests.Session(1, Start), sensor));
+
+            Assert.Empty(download.InvalidPackets);
+            Assert.Equal(new[] { 60, 61 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.HeartRate).WaveLets.Values).Samples);
+            Assert.Equal(new[] { 97, 96 }, Assert.Single(download.FindPeriodicChannel(1, PeriodicChannelTypes.O2Saturation).WaveLets.Values).Samples);
+        }
+
         [Theory]
         [InlineData(-10, 4, UDFParserErrorType.BeforeSession)]
         [InlineData(600, 3, UDFParserErrorType.UnexpectedNumberOfPeriodicSamples)]
